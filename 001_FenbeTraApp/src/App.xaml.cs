@@ -88,7 +88,7 @@ public partial class App : Application
         // An unknown or missing saved theme name falls back to Light instead of failing startup.
         var startupTheme = AppThemeManager.TryParse(preferences.Theme, out var parsedTheme)
             ? parsedTheme
-            : AppThemeKind.Light;
+            : AppThemeKind.BlueprintLight;
         AppThemeManager.Apply(startupTheme);
 
         // The file is opened before the window is shown, so the first render already shows the

@@ -104,7 +104,7 @@ namespace FenbeTra.App
             var inTableMode = this.InsertAsTableCheck.IsChecked == true;
             // Anything other than Notes falls back to Grid, so the layout value is valid even when
             // table mode is off and the radios were never touched.
-            var tableLayout = this.TableLayoutNotesRadio.IsChecked == true ? ImageTableLayout.Notes : ImageTableLayout.Grid;
+            var tableLayout = this.TableLayoutNotesRadio.IsChecked == true ? ImageTableLayout.ImageWithNotes : ImageTableLayout.Grid;
             // The column count stays 3 unless the Grid table is chosen, so Notes layouts and
             // non-table inserts never fail on a bad column box.
             var tableColumns = 3;

@@ -4,17 +4,6 @@ using System.Text.RegularExpressions;
 
 namespace FenbeTra.App.AiStrip;
 
-/// <summary>
-/// AI 생성 서식 제거 규칙의 분류. 제거/변경을 구분해 집계 및 하이라이트에 표시한다.
-/// </summary>
-public enum AiStripRuleKind
-{
-    /// <summary>제거 규칙.</summary>
-    Removed,
-    /// <summary>변경 규칙.</summary>
-    Replaced,
-}
-
 // AI 생성 서식 제거 규칙.
 public sealed class AiStripRule
 {

@@ -869,6 +869,29 @@ public sealed partial class DocxRenderer
         return paragraph;
     }
 
+    /// <summary>
+    /// Writes "Prefix N" or "Prefix N: text" under a labeled block, as the HTML export does. Tables
+    /// take their text from the index's table caption, other blocks from the alt-text fallback.
+    /// </summary>
+    private void AppendCaptionIfLabeled(W.Body body, Block owner, string? altTextFallback)
+    {
+        if (!_crossReferences.TryGetByOwner(owner, out var entry))
+            return;
+
+        var prefix = CrossReferenceLabels.Default.For(entry.Category);
+        var text = entry.Category == CrossReferenceCategory.Table ? _crossReferences.GetTableCaption(owner) : altTextFallback;
+        var caption = string.IsNullOrEmpty(text) ? $"{prefix} {entry.Number}" : $"{prefix} {entry.Number}: {text}";
+        body.AppendChild(new W.Paragraph(new OpenXmlElement[]
+        {
+            new W.ParagraphProperties(new OpenXmlElement[] { new W.Justification { Val = W.JustificationValues.Center } }),
+            new W.Run(new OpenXmlElement[]
+            {
+                new W.RunProperties(new OpenXmlElement[] { new W.Italic(), new W.Color { Val = HexColor(_style.Colors.CaptionText) } }),
+                new W.Text(caption) { Space = SpaceProcessingModeValues.Preserve }
+            })
+        }));
+    }
+
     private static DocumentFormat.OpenXml.Wordprocessing.Paragraph BuildPlaceholderParagraph(string text)
     {
         return new DocumentFormat.OpenXml.Wordprocessing.Paragraph(new OpenXmlElement[]

@@ -259,7 +259,7 @@ public sealed class HtmlRenderer
         {
             // When the image can't be loaded, the alt text from the title annotation is shown. If
             // there is none, the raw URL is shown, and otherwise an empty paragraph.
-            string? altCaption = ImageSizeAnnotator.TryExtractSize(image.Title).AltText;
+            string? altCaption = ImageSizeAnnotator.TryExtractSize(image.Title).Title;
             body.Append($"<p{idAttr}>{HtmlEscape(altCaption ?? image.Url ?? "")}</p>\n");
             return;
         }
@@ -337,7 +337,7 @@ public sealed class HtmlRenderer
     {
         if (!TryLoadAndSizeImage(image, out string dataUri, out string name, out double widthPx, out double heightPx))
         {
-            string? altCaption = ImageSizeAnnotator.TryExtractSize(image.Title).AltText;
+            string? altCaption = ImageSizeAnnotator.TryExtractSize(image.Title).Title;
             body.Append(HtmlEscape(altCaption ?? image.Url ?? ""));
             return;
         }

@@ -57,7 +57,7 @@ public static class FileTreeBuilder
 
                 items.Add(new FileTreeItem(
                     Name: name,
-                    Path: subDirectory,
+                    FullPath: subDirectory,
                     IsDirectory: true,
                     Children: BuildLevel(subDirectory, depth + 1)));
             }
@@ -66,7 +66,7 @@ public static class FileTreeBuilder
             {
                 items.Add(new FileTreeItem(
                     Name: Path.GetFileName(file),
-                    Path: file,
+                    FullPath: file,
                     IsDirectory: false,
                     Children: Array.Empty<FileTreeItem>()));
             }

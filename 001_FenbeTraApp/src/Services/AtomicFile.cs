@@ -32,4 +32,31 @@ internal static partial class AtomicFile
 
         MoveWithRetry(tempPath, path);
     }
+
+    /// <summary>
+    /// Moves the temp file over the target, retrying a few times while another process (a virus
+    /// scanner, a preview) holds the target; when the last try fails the temp file is deleted and
+    /// the error rethrown.
+    /// </summary>
+    private static void MoveWithRetry(string tempPath, string path)
+    {
+        const int attempts = 5;
+        for (var attempt = 1; ; attempt++)
+        {
+            try
+            {
+                File.Move(tempPath, path, overwrite: true);
+                return;
+            }
+            catch (IOException) when (attempt < attempts)
+            {
+                Thread.Sleep(50 * attempt);
+            }
+            catch
+            {
+                File.Delete(tempPath);
+                throw;
+            }
+        }
+    }
 }

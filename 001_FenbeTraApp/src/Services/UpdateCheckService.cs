@@ -10,6 +10,8 @@ public sealed record UpdateCheckResult(bool IsNewer, string? LatestVersion, stri
 public sealed class UpdateCheckService
 {
     private const string CheckUrl = "https://vendor.example/mdvizor/version-check.php";
+    /// <summary>Points the check at another server (a local one for tests); the vendor address otherwise.</summary>
+    public const string CheckUrlVariable = "FENBETRA_UPDATE_CHECK_URL";
     private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
 
     public async Task<UpdateCheckResult?> CheckAsync(string installedVersion, string? licensedToName = null, DateTime? licenseExpiresAtUtc = default)
@@ -31,7 +33,7 @@ public sealed class UpdateCheckService
             // locale; a missing expiry is sent empty.
             form["platnost"] = licenseExpiresAtUtc?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "";
             using var content = new FormUrlEncodedContent(form);
-            using var response = await client.PostAsync(CheckUrl, content);
+            using var response = await client.PostAsync(Environment.GetEnvironmentVariable(CheckUrlVariable) is { Length: > 0 } url ? url : CheckUrl, content);
             if (!response.IsSuccessStatusCode)
             {
                 return null;

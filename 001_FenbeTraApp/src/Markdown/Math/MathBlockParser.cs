@@ -1,4 +1,5 @@
 using Markdig.Parsers;
+using Markdig.Syntax;
 
 namespace FenbeTra.App.Markdown.Math;
 

@@ -1,0 +1,17 @@
+// TEMP placeholder: replaced by the `window` helper before merge.
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace FenbeTra.App.ViewModels;
+
+public sealed partial class MainViewModel : ObservableObject
+{
+    public string AppVersion => throw new InvalidOperationException("TEMP");
+    public string? LicensedToName => throw new InvalidOperationException("TEMP");
+    public DateTime? LicenseExpiresAtUtc => throw new InvalidOperationException("TEMP");
+    public string? AvailableUpdateVersion { get; set; }
+    public bool IsDirty => throw new InvalidOperationException("TEMP");
+    public string? CurrentFilePath => throw new InvalidOperationException("TEMP");
+    public string MarkdownText => throw new InvalidOperationException("TEMP");
+    public void OpenFileFromCommandLine(string path) => throw new InvalidOperationException("TEMP");
+    public void PromptForRecoveryIfNeeded() => throw new InvalidOperationException("TEMP");
+}

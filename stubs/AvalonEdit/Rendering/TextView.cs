@@ -1,0 +1,49 @@
+// Stand-in for AvalonEdit (ICSharpCode.AvalonEdit), which is not served here: the view layer that
+// background renderers draw on, with only the members FenbeTra calls.
+using System.Windows;
+using System.Windows.Media;
+using ICSharpCode.AvalonEdit.Document;
+
+namespace ICSharpCode.AvalonEdit.Rendering;
+
+public enum KnownLayer
+{
+    Background,
+    Selection,
+    Text,
+    Caret,
+}
+
+/// <summary>Draws behind or over the text of a <see cref="TextView"/>.</summary>
+public interface IBackgroundRenderer
+{
+    KnownLayer Layer { get; }
+
+    void Draw(TextView textView, DrawingContext drawingContext);
+}
+
+/// <summary>
+/// Lies under the editor's text box and lets each registered background renderer draw on it.
+/// </summary>
+public class TextView : FrameworkElement
+{
+    public TextDocument Document { get; set; } = new();
+
+    /// <summary>How far the text is scrolled; renderers shift document coordinates by it.</summary>
+    public Vector ScrollOffset { get; set; }
+
+    public Brush LinkTextForegroundBrush { get; set; } = Brushes.Blue;
+
+    public IList<IBackgroundRenderer> BackgroundRenderers { get; } = new List<IBackgroundRenderer>();
+
+    public void Redraw() => InvalidateVisual();
+
+    protected override void OnRender(DrawingContext drawingContext)
+    {
+        base.OnRender(drawingContext);
+        foreach (var renderer in BackgroundRenderers)
+        {
+            renderer.Draw(this, drawingContext);
+        }
+    }
+}
