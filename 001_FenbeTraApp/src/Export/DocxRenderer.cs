@@ -629,8 +629,18 @@ public sealed partial class DocxRenderer
             }
         });
 
-    /// <summary>Decodes the image to read its native pixel size.</summary>
+    /// <summary>
+    /// Reads the native pixel size with SkiaSharp, which needs no WPF (so exports run in the
+    /// tests); formats it cannot read, such as TIFF, go to WPF's decoder.
+    /// </summary>
     private static (int Width, int Height) GetImagePixelSize(byte[] imageBytes)
+    {
+        var info = SkiaSharp.SKBitmap.DecodeBounds(imageBytes);
+        return info.Width > 0 ? (info.Width, info.Height) : GetImagePixelSizeWithWpf(imageBytes);
+    }
+
+    /// <summary>Decodes the image to read its native pixel size.</summary>
+    private static (int Width, int Height) GetImagePixelSizeWithWpf(byte[] imageBytes)
     {
         using var stream = new MemoryStream(imageBytes);
         var decoder = System.Windows.Media.Imaging.BitmapDecoder.Create(stream, System.Windows.Media.Imaging.BitmapCreateOptions.None, System.Windows.Media.Imaging.BitmapCacheOption.OnLoad);

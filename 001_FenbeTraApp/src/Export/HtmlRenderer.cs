@@ -376,7 +376,17 @@ public sealed class HtmlRenderer
         };
     }
 
+    /// <summary>
+    /// Reads the native pixel size with SkiaSharp, which needs no WPF (so exports run in the
+    /// tests); formats it cannot read, such as TIFF, go to WPF's decoder.
+    /// </summary>
     private static (int Width, int Height) GetImagePixelSize(byte[] imageBytes)
+    {
+        var info = SkiaSharp.SKBitmap.DecodeBounds(imageBytes);
+        return info.Width > 0 ? (info.Width, info.Height) : GetImagePixelSizeWithWpf(imageBytes);
+    }
+
+    private static (int Width, int Height) GetImagePixelSizeWithWpf(byte[] imageBytes)
     {
         using var stream = new MemoryStream(imageBytes);
         // OnLoad decodes the data now, so the frame stays readable after the stream is disposed.

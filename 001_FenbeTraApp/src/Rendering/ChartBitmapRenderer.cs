@@ -212,7 +212,8 @@ namespace FenbeTra.App.Rendering
             plot.XLabel(spec.XLabel ?? spec.XColumn);
             plot.YLabel(spec.YLabel ?? (spec.YColumns.Count == 1 ? spec.YColumns[0] : "Value"));
 
-            return plot.GetImageBytes(ImageWidth, ImageHeight);
+            // PNG, as every caller embeds or decodes it as PNG; the library default is BMP.
+            return plot.GetImageBytes(ImageWidth, ImageHeight, ImageFormat.Png);
         }
 
         private static (double? Min, double? Max) ResolveAxisRange(
