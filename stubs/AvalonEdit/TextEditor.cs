@@ -1,6 +1,9 @@
 // Stand-in for AvalonEdit (ICSharpCode.AvalonEdit), which is not served here: the editor control,
 // with only the members FenbeTra calls. It hosts one TextArea.
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Data;
+using System.Windows.Input;
 using ICSharpCode.AvalonEdit.Document;
 using ICSharpCode.AvalonEdit.Editing;
 using ICSharpCode.AvalonEdit.Highlighting;
@@ -13,6 +16,12 @@ public class TextEditor : ContentControl
     {
         Content = TextArea;
         TextArea.Document.TextChanged += OnDocumentTextChanged;
+        // The editor's colours reach the area and the box (whose own style sets its colours), as
+        // AvalonEdit's template and text view use them: background behind the text, foreground
+        // for the text and the caret.
+        TextArea.SetBinding(Panel.BackgroundProperty, new Binding(nameof(Background)) { Source = this });
+        TextArea.TextBox.SetBinding(ForegroundProperty, new Binding(nameof(Foreground)) { Source = this });
+        TextArea.TextBox.SetBinding(TextBoxBase.CaretBrushProperty, new Binding(nameof(Foreground)) { Source = this });
     }
 
     public TextArea TextArea { get; } = new();
@@ -45,7 +54,31 @@ public class TextEditor : ContentControl
         set => TextArea.Caret.Offset = value;
     }
 
+    public int SelectionStart
+    {
+        get => TextArea.TextBox.SelectionStart;
+        set => TextArea.TextBox.SelectionStart = value;
+    }
+
+    public int SelectionLength
+    {
+        get => TextArea.TextBox.SelectionLength;
+        set => TextArea.TextBox.SelectionLength = value;
+    }
+
+    public void Select(int start, int length) => TextArea.TextBox.Select(start, length);
+
     public void ScrollToLine(int line) => TextArea.TextBox.ScrollToLine(Math.Max(0, line - 1));
+
+    /// <summary>Focus given to the editor goes on to the box the user types in.</summary>
+    protected override void OnGotKeyboardFocus(KeyboardFocusChangedEventArgs e)
+    {
+        base.OnGotKeyboardFocus(e);
+        if (ReferenceEquals(e.NewFocus, this))
+        {
+            TextArea.TextBox.Focus();
+        }
+    }
 
     private void OnDocumentTextChanged(object? sender, EventArgs e) => TextChanged?.Invoke(this, e);
 }

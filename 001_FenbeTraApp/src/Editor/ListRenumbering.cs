@@ -41,10 +41,10 @@ public static class ListContinuation
         RegexOptions.Compiled);
 
     /// <summary>
-    /// The number is parsed with int.Parse below, so a digit run beyond int range makes it throw.
+    /// At most nine digits, as CommonMark allows, so int.Parse below always fits.
     /// </summary>
     private static readonly Regex OrderedItem = new(
-        @"^(?<indent>[ \t]*)(?<number>\d+)(?<delimiter>[.)])\s+(?<content>.*)$",
+        @"^(?<indent>[ \t]*)(?<number>\d{1,9})(?<delimiter>[.)])\s+(?<content>.*)$",
         RegexOptions.Compiled);
 
     public static ListContinuationEdit? OnEnterPressed(TextDocument document, int caretOffset)

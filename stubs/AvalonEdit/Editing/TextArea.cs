@@ -3,6 +3,7 @@
 // WPF TextBox that the TextArea keeps in step with its TextDocument.
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using ICSharpCode.AvalonEdit.Document;
 using ICSharpCode.AvalonEdit.Rendering;
 
@@ -63,6 +64,8 @@ public class TextArea : Grid
             HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
             TextWrapping = TextWrapping.NoWrap,
+            // AvalonEdit keeps showing the selection while another control (the find bar) has focus.
+            IsInactiveSelectionHighlightEnabled = true,
         };
         Children.Add(TextView);
         Children.Add(TextBox);
@@ -79,7 +82,15 @@ public class TextArea : Grid
             _syncing = false;
             TextView.Redraw();
         };
-        TextBox.SelectionChanged += (_, _) => TextView.Redraw();
+        TextBox.SelectionChanged += (_, _) =>
+        {
+            TextView.Redraw();
+            SelectionChanged?.Invoke(this, EventArgs.Empty);
+        };
+        TextBox.PreviewTextInput += (_, e) => TextEntering?.Invoke(this, e);
+        // The box inserts the text and marks the event handled; handledEventsToo hears it after
+        // the text is in the box and, through TextChanged, in the document.
+        TextBox.AddHandler(TextInputEvent, new TextCompositionEventHandler((_, e) => TextEntered?.Invoke(this, e)), handledEventsToo: true);
         TextBox.AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler((_, e) =>
         {
             TextView.ScrollOffset = new Vector(e.HorizontalOffset, e.VerticalOffset);
@@ -93,6 +104,15 @@ public class TextArea : Grid
     public TextView TextView { get; } = new();
 
     public Caret Caret { get; }
+
+    /// <summary>Raised before typed text goes into the document; setting Handled keeps it out.</summary>
+    public event TextCompositionEventHandler? TextEntering;
+
+    /// <summary>Raised after typed text has gone into the document, with the caret after it.</summary>
+    public event TextCompositionEventHandler? TextEntered;
+
+    /// <summary>Raised when the selection or the caret moves.</summary>
+    public event EventHandler? SelectionChanged;
 
     public TextDocument Document
     {
