@@ -70,7 +70,7 @@ public partial class App : Application
 
         // The export flag is checked before anything else, so a headless run never loads the
         // theme, shows a window or starts an update check.
-        if (HasExportPdfFlag(e.Args))
+        if (ExportPdfCommandLine.HasExportPdfFlag(e.Args))
         {
             // Headless CLI export mode shows no window. Skip the global
             // exception handlers (they would try to show error dialogs) and exit
@@ -136,10 +136,6 @@ public partial class App : Application
         return false;
     }
 
-    /// <summary>Whether the invocation asked for the headless <c>--export-pdf</c> CLI mode.</summary>
-    internal static bool HasExportPdfFlag(string[] args) =>
-        args.Any(a => string.Equals(a, "--export-pdf", StringComparison.OrdinalIgnoreCase));
-
     private async Task RunExportPdfModeAsync(string[] args)
     {
         // The attach result is ignored; without a parent console the writes below simply go
@@ -149,7 +145,7 @@ public partial class App : Application
         int exitCode;
         try
         {
-            if (!TryParseExportPdfArgs(args, out var inputPath, out var outputPath))
+            if (!ExportPdfCommandLine.TryParseExportPdfArgs(args, out var inputPath, out var outputPath))
             {
                 Console.Error.WriteLine("Usage: mdv.exe --export-pdf <input.md> <output.pdf>");
                 exitCode = 1;
@@ -168,24 +164,6 @@ public partial class App : Application
         // Shutdown is needed because no window was opened whose closing would end the process; the
         // exit code is 0 only on a successful export.
         Shutdown(exitCode);
-    }
-
-    internal static bool TryParseExportPdfArgs(string[] args, out string inputPath, out string outputPath)
-    {
-        inputPath = string.Empty;
-        outputPath = string.Empty;
-
-        var index = Array.FindIndex(args, a => string.Equals(a, "--export-pdf", StringComparison.OrdinalIgnoreCase));
-        // Both paths must follow the flag directly. For args ["--export-pdf", "a.md"], index is 0
-        // and 0 + 2 >= 2, so parsing fails.
-        if (index < 0 || index + 2 >= args.Length)
-        {
-            return false;
-        }
-
-        inputPath = args[index + 1];
-        outputPath = args[index + 2];
-        return true;
     }
 
     /// <summary>
@@ -219,13 +197,15 @@ public partial class App : Application
         // directory, which the renderer uses for relative links such as images.
         var documentDirectory = Path.GetDirectoryName(Path.GetFullPath(inputPath));
 
-        QuestPDF.Fluent.Document document;
+        byte[] pdf;
         try
         {
             // Any render failure is reported as a Markdown syntax issue with the exception
-            // message, and no output file is written.
-            document = await Services.GetRequiredService<QuestPdfRenderer>()
+            // message, and no output file is written. QuestPDF lays the pages out only while
+            // generating, so the PDF is generated here, before the output file is opened.
+            var document = await Services.GetRequiredService<QuestPdfRenderer>()
                 .BuildAsync(markdown, pipeline, pageSetup, documentDirectory, styleProfile, File.GetLastWriteTime(inputPath), ',');
+            pdf = document.GeneratePdf();
         }
         catch (Exception ex)
         {
@@ -237,7 +217,7 @@ public partial class App : Application
         {
             // Only IO and access errors are caught here; any other exception reaches the catch in
             // RunExportPdfModeAsync.
-            document.GeneratePdf(outputPath);
+            File.WriteAllBytes(outputPath, pdf);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
