@@ -14,4 +14,12 @@ public sealed partial class MainViewModel : ObservableObject
     public string MarkdownText => throw new InvalidOperationException("TEMP");
     public void OpenFileFromCommandLine(string path) => throw new InvalidOperationException("TEMP");
     public void PromptForRecoveryIfNeeded() => throw new InvalidOperationException("TEMP");
+    public Services.AppPreferences Preferences => throw new InvalidOperationException("TEMP"); // TEMP until window merge
+    public void UpdatePreferences(Func<Services.AppPreferences, Services.AppPreferences> change) => throw new InvalidOperationException("TEMP"); // TEMP until window merge
+    public string? DocumentDirectory => throw new InvalidOperationException("TEMP"); // TEMP until window merge
+    public string ReviewBaseline => throw new InvalidOperationException("TEMP"); // TEMP until window merge
+    public void MarkReviewed() => throw new InvalidOperationException("TEMP"); // TEMP until window merge
+    public void RevertToBaseline() => throw new InvalidOperationException("TEMP"); // TEMP until window merge
+    public bool OpenDocument(string path) => throw new InvalidOperationException("TEMP"); // TEMP until window merge
+    public char CsvDelimiterChar => throw new InvalidOperationException("TEMP"); // TEMP until window merge
 }
