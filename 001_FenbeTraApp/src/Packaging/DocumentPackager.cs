@@ -79,8 +79,9 @@ public static class DocumentPackager
                 // Forward slashes keep the entry path portable inside the ZIP.
                 archivePath = $"assets/{uniqueName}";
                 // Replace rewrites every occurrence of the URL text, including any appearing
-                // elsewhere in the document.
-                rewritten = rewritten.Replace(asset.Url, archivePath);
+                // elsewhere in the document. A space, as in "a (2).png", would end a link's
+                // destination, so it is written as %20, which LocalFileLoader decodes.
+                rewritten = rewritten.Replace(asset.Url, archivePath.Replace(" ", "%20"));
             }
 
             // A later asset with the same archive path overwrites the earlier mapping.
