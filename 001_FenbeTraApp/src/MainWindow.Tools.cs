@@ -106,7 +106,10 @@ public partial class MainWindow
             return;
         }
 
-        _viewModel.OpenDocument(markdownPath);
+        if (ConfirmReplaceDocument())
+        {
+            OpenDocument(markdownPath);
+        }
     }
 
     private void OnLintClick(object sender, RoutedEventArgs e)
