@@ -54,17 +54,9 @@ public class TextEditor : ContentControl
         set => TextArea.Caret.Offset = value;
     }
 
-    public int SelectionStart
-    {
-        get => TextArea.TextBox.SelectionStart;
-        set => TextArea.TextBox.SelectionStart = value;
-    }
+    public int SelectionStart => TextArea.TextBox.SelectionStart;
 
-    public int SelectionLength
-    {
-        get => TextArea.TextBox.SelectionLength;
-        set => TextArea.TextBox.SelectionLength = value;
-    }
+    public int SelectionLength => TextArea.TextBox.SelectionLength;
 
     public void Select(int start, int length) => TextArea.TextBox.Select(start, length);
 

@@ -21,21 +21,18 @@ public sealed class DocumentLine : ISegment
 {
     private readonly TextDocument _document;
 
-    internal DocumentLine(TextDocument document, int lineNumber, int offset, int length, int delimiterLength)
+    internal DocumentLine(TextDocument document, int lineNumber, int offset, int length)
     {
         _document = document;
         LineNumber = lineNumber;
         Offset = offset;
         Length = length;
-        DelimiterLength = delimiterLength;
     }
 
     public int LineNumber { get; }
     public int Offset { get; }
     public int Length { get; }
     public int EndOffset => Offset + Length;
-    public int DelimiterLength { get; }
-    public int TotalLength => Length + DelimiterLength;
 
     public DocumentLine? NextLine => LineNumber < _document.LineCount ? _document.GetLineByNumber(LineNumber + 1) : null;
     public DocumentLine? PreviousLine => LineNumber > 1 ? _document.GetLineByNumber(LineNumber - 1) : null;
@@ -73,15 +70,11 @@ public sealed class TextDocument
 
     public int LineCount => _lines.Count;
 
-    public IReadOnlyList<DocumentLine> Lines => _lines;
-
     public string GetText(int offset, int length)
     {
         CheckRange(offset, length);
         return _text.Substring(offset, length);
     }
-
-    public string GetText(ISegment segment) => GetText(segment.Offset, segment.Length);
 
     public char GetCharAt(int offset) => _text[offset];
 
@@ -117,10 +110,6 @@ public sealed class TextDocument
         return _lines[low];
     }
 
-    public void Insert(int offset, string text) => Replace(offset, 0, text);
-
-    public void Remove(int offset, int length) => Replace(offset, length, string.Empty);
-
     public void Replace(int offset, int length, string text)
     {
         CheckRange(offset, length);
@@ -144,13 +133,13 @@ public sealed class TextDocument
             if (_text[i] is '\r' or '\n')
             {
                 var delimiter = _text[i] == '\r' && i + 1 < _text.Length && _text[i + 1] == '\n' ? 2 : 1;
-                lines.Add(new DocumentLine(this, lines.Count + 1, start, i - start, delimiter));
+                lines.Add(new DocumentLine(this, lines.Count + 1, start, i - start));
                 i += delimiter - 1;
                 start = i + 1;
             }
         }
 
-        lines.Add(new DocumentLine(this, lines.Count + 1, start, _text.Length - start, 0));
+        lines.Add(new DocumentLine(this, lines.Count + 1, start, _text.Length - start));
         _lines = lines;
     }
 }

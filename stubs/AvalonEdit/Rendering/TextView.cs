@@ -10,9 +10,6 @@ namespace ICSharpCode.AvalonEdit.Rendering;
 public enum KnownLayer
 {
     Background,
-    Selection,
-    Text,
-    Caret,
 }
 
 /// <summary>Draws behind or over the text of a <see cref="TextView"/>.</summary>

@@ -8,17 +8,13 @@ namespace Wpf.Ui.Appearance;
 
 public enum ApplicationTheme
 {
-    Unknown,
     Dark,
     Light,
-    HighContrast,
 }
 
 public static class ApplicationThemeManager
 {
     private static ApplicationTheme _current = ApplicationTheme.Light;
-
-    public static ApplicationTheme GetAppTheme() => _current;
 
     /// <summary>Puts the theme's base brushes into the application's resources.</summary>
     public static void Apply(ApplicationTheme theme, WindowBackdropType backgroundEffect = WindowBackdropType.Mica, bool updateAccent = true)

@@ -12,10 +12,7 @@ namespace Wpf.Ui.Controls;
 public enum WindowBackdropType
 {
     None,
-    Auto,
     Mica,
-    Acrylic,
-    Tabbed,
 }
 
 /// <summary>A window whose content may extend into the title bar area.</summary>
