@@ -97,7 +97,10 @@ public partial class MainWindow
         string markdownPath;
         try
         {
-            markdownPath = DocumentPackager.Import(zipDialog.FileName, folderDialog.FolderName);
+            // A folder of its own, named after the package, so another document already in the
+            // chosen folder is not the one opened.
+            markdownPath = DocumentPackager.Import(zipDialog.FileName,
+                Path.Combine(folderDialog.FolderName, Path.GetFileNameWithoutExtension(zipDialog.FileName)));
         }
         // InvalidDataException covers both a file that is not a zip and a zip without a Markdown file.
         catch (Exception ex) when (ex is InvalidDataException or IOException or UnauthorizedAccessException)

@@ -117,13 +117,14 @@ public sealed class ToolsTests : IDisposable
         var options = new ImageInsertOptions("Sunset", 300, Center: true, CrossReferenceLabel: "photo",
             InsertAsTable: false, ImageTableLayout.Grid, TableColumns: 3, TableIncludeHeader: false);
 
-        var markdown = InsertMarkdownBuilder.BuildImages([Path.Combine(_root, "pictures", "sun.png")], options,
-            documentDirectory, "![old](old.png){#fig:photo}");
+        var file = Path.Combine(_root, "my pictures", "sun (1).png");
+        var markdown = InsertMarkdownBuilder.BuildImages([file], options, documentDirectory, "![old](old.png){#fig:photo}");
 
-        Assert.Equal("![Sunset](../pictures/sun.png =300x){#fig:photo-2 .center}\n", markdown);
-        // The renderers read back the width, the label and the centring.
+        Assert.Equal("![Sunset](../my%20pictures/sun%20%281%29.png =300x){#fig:photo-2 .center}\n", markdown);
+        // The renderers read back the file, the width, the label and the centring.
         var paragraph = (ParagraphBlock)Markdig.Markdown.Parse(ImageSizeAnnotator.Annotate(markdown), Pipeline)[0];
-        var image = (LinkInline)paragraph.Inline!.FirstChild!;
+        var image = Assert.IsType<LinkInline>(Assert.Single(paragraph.Inline!));
+        Assert.Equal(file, LocalFileLoader.ResolvePath(image.Url, documentDirectory));
         Assert.Equal(300, ImageSizeAnnotator.TryExtractSize(image.Title).Width);
         Assert.Equal("fig:photo-2", image.GetAttributes().Id);
         Assert.True(ImageCentering.ParagraphHasCenteredImage(paragraph));

@@ -88,11 +88,16 @@ public static class InsertMarkdownBuilder
 
     /// <summary>
     /// <c>![alt](path =Wx)</c>: "=Wx" with an empty height is the width-only size that
-    /// ImageSizeAnnotator reads, the height following the image's own proportions.
+    /// ImageSizeAnnotator reads, the height following the image's own proportions. It reads a size
+    /// only after a destination without spaces or parentheses, so with a size those are
+    /// percent-encoded, which LocalFileLoader.ResolvePath decodes.
     /// </summary>
     private static string ImageMarkdown(string filePath, ImageInsertOptions options, string? documentDirectory)
     {
-        var destination = MarkdownLinkFormatting.FormatDestination(DocumentRelativePath(filePath, documentDirectory));
+        var path = DocumentRelativePath(filePath, documentDirectory);
+        var destination = options.Width is null
+            ? MarkdownLinkFormatting.FormatDestination(path)
+            : path.Replace("%", "%25").Replace(" ", "%20").Replace("(", "%28").Replace(")", "%29");
         var size = options.Width is int width ? $" ={width}x" : "";
         return $"![{options.AltText}]({destination}{size})";
     }

@@ -38,9 +38,10 @@ public sealed class DocumentService
 
     public IReadOnlyList<string> LoadRecentFiles()
     {
+        // A list, not an empty array, so the menu's binding reads its Count.
         if (!File.Exists(_recentFilesPath))
         {
-            return [];
+            return new List<string>();
         }
 
         try
@@ -53,7 +54,7 @@ public sealed class DocumentService
         }
         catch (JsonException)
         {
-            return [];
+            return new List<string>();
         }
     }
 
