@@ -17,10 +17,10 @@ public class TextEditor : ContentControl
         Content = TextArea;
         TextArea.Document.TextChanged += OnDocumentTextChanged;
         // The editor's colours reach the area and the box (whose own style sets its colours), as
-        // AvalonEdit's template and text view use them: background behind the text, foreground
-        // for the text and the caret.
+        // AvalonEdit's template uses them: background behind the text, foreground for the caret.
+        // The text view draws the text, so the box's own text is transparent.
         TextArea.SetBinding(Panel.BackgroundProperty, new Binding(nameof(Background)) { Source = this });
-        TextArea.TextBox.SetBinding(ForegroundProperty, new Binding(nameof(Foreground)) { Source = this });
+        TextArea.TextBox.Foreground = System.Windows.Media.Brushes.Transparent;
         TextArea.TextBox.SetBinding(TextBoxBase.CaretBrushProperty, new Binding(nameof(Foreground)) { Source = this });
     }
 
@@ -46,7 +46,11 @@ public class TextEditor : ContentControl
     /// <summary>Raised after every change of the document's text.</summary>
     public event EventHandler? TextChanged;
 
-    public IHighlightingDefinition? SyntaxHighlighting { get; set; }
+    public IHighlightingDefinition? SyntaxHighlighting
+    {
+        get => TextArea.TextView.Highlighting;
+        set => TextArea.TextView.Highlighting = value;
+    }
 
     public int CaretOffset
     {

@@ -22,6 +22,15 @@ public class CompletionList : ListBox
         // entry is clicked.
         Focusable = false;
         ItemContainerStyle = new Style(typeof(ListBoxItem)) { Setters = { new Setter(FocusableProperty, false) } };
+        // An item that takes no focus is not selected by a click, so the click selects the item
+        // under the mouse here, and a double click completes that one.
+        PreviewMouseLeftButtonDown += (_, e) =>
+        {
+            if (ContainerFromElement((DependencyObject)e.OriginalSource) is ListBoxItem item)
+            {
+                item.IsSelected = true;
+            }
+        };
     }
 
     public IList<ICompletionData> CompletionData { get; } = new List<ICompletionData>();

@@ -67,6 +67,7 @@ public class TextArea : Grid
             // AvalonEdit keeps showing the selection while another control (the find bar) has focus.
             IsInactiveSelectionHighlightEnabled = true,
         };
+        TextView.TextBox = TextBox;
         Children.Add(TextView);
         Children.Add(TextBox);
         Document = new TextDocument();
