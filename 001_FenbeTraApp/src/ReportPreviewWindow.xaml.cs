@@ -107,10 +107,11 @@ public partial class ReportPreviewWindow : FluentWindow
 
         foreach (var pageBitmap in _pageImages)
         {
-            var printableWidth = printDialog.PrintableAreaWidth;
-            // Keeps the page's aspect ratio at the printable width. For example, a 1000×1414 px
-            // page with 816 printable units wide becomes about 1154 units tall.
-            var printableHeight = pageBitmap.PixelHeight * printableWidth / pageBitmap.PixelWidth;
+            // Keeps the page's aspect ratio at the largest size the printable area holds. For
+            // example, a 1000×1414 px page on 816×1056 printable units becomes about 747×1056.
+            var scale = Math.Min(printDialog.PrintableAreaWidth / pageBitmap.PixelWidth, printDialog.PrintableAreaHeight / pageBitmap.PixelHeight);
+            var printableWidth = pageBitmap.PixelWidth * scale;
+            var printableHeight = pageBitmap.PixelHeight * scale;
 
             var fixedPage = new System.Windows.Documents.FixedPage
             {

@@ -45,6 +45,19 @@ public sealed class ImageBlockExportTests : IDisposable
     }
 
     [Theory]
+    [InlineData("docx")]
+    [InlineData("html")]
+    public void ImageTheBitmapDecoderCannotReadFallsBackToItsText(string format)
+    {
+        File.WriteAllText(Path.Combine(_dir, "logo.svg"), "<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"10\" height=\"10\"/>");
+
+        var (text, images) = Export(format, "![Logo](logo.svg)\n\nInline ![Logo](logo.svg) too.\n", new BlockImageCache());
+
+        Assert.Empty(images);
+        Assert.Equal(2, Regex.Matches(text, Regex.Escape("logo.svg")).Count);
+    }
+
+    [Theory]
     [InlineData("docx", "cx=\"1905000\" cy=\"952500\"")]
     [InlineData("html", "width=\"200\" height=\"100\"")]
     public void MermaidDiagramIsEmbeddedOnlyFromTheCacheAtItsCachedSize(string format, string sizeMarkup)

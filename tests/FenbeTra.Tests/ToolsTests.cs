@@ -10,7 +10,10 @@ using FenbeTra.App.Markdown.Chart;
 using FenbeTra.App.Markdown.CrossReferences;
 using FenbeTra.App.Markdown.ImageAlignment;
 using FenbeTra.App.Markdown.ImageSize;
+using FenbeTra.App.Markdown.FrontMatter;
 using FenbeTra.App.Markdown.Linting;
+using FenbeTra.App.Markdown.Math;
+using FenbeTra.App.Markdown.SyntaxHighlighting;
 using FenbeTra.App.Packaging;
 using FenbeTra.App.Rendering;
 using Markdig.Renderers.Html;
@@ -54,13 +57,53 @@ public sealed class ToolsTests : IDisposable
     }
 
     [Fact]
+    public void ExportsLinkAutolinksButNoScriptUrl()
+    {
+        const string markdown = "[run](javascript:alert(1)) and <https://example.org> or <me@example.org>\n";
+        var html = new HtmlRenderer().Build(markdown, Pipeline);
+        using var docx = WordprocessingDocument.Open(new MemoryStream(new DocxRenderer().Build(markdown, Pipeline)), false);
+
+        Assert.DoesNotContain("javascript:", html);
+        Assert.Contains("<a>run</a>", html);
+        Assert.Contains("<a href=\"https://example.org\">https://example.org</a>", html);
+        Assert.Contains("<a href=\"mailto:me@example.org\">me@example.org</a>", html);
+        Assert.Equal("run and https://example.org or me@example.org", docx.MainDocumentPart!.Document.Body!.InnerText);
+    }
+
+    [Fact]
+    public void MathOnTheOpeningFenceLineStaysInTheBlock()
+    {
+        var block = Assert.IsType<MathBlock>(Markdig.Markdown.Parse("$$ a +\nb\n$$\n", Pipeline).Single());
+
+        Assert.Equal("a +\nb", block.Content);
+    }
+
+    [Fact]
+    public void EmptyFrontMatterIsTakenOutOfTheBody()
+    {
+        var (variables, body) = FrontMatterParser.Extract("---\n---\n# Title\n");
+
+        Assert.Empty(variables);
+        Assert.Equal("# Title\n", body);
+    }
+
+    [Fact]
+    public void CodeTokensColourEachCapturedScopeOnItsOwn()
+    {
+        var tokens = CodeTokenizer.Tokenize("<div class=\"a\">x</div>", "html")!;
+
+        Assert.Equal("<div class=\"a\">x</div>", string.Concat(tokens.Select(t => t.Text)));
+        Assert.NotEqual(tokens.First(t => t.Text == "div").ForegroundHex, tokens.Single(t => t.Text == "class").ForegroundHex);
+    }
+
+    [Fact]
     public void PackageRoundTripKeepsSubfolderAndSeparatesClashingNames()
     {
         var documentDirectory = Directory.CreateDirectory(Path.Combine(_root, "doc")).FullName;
         var photo = WriteFile(Path.Combine(documentDirectory, "img", "photo.png"), [1]);
         var logoA = WriteFile(Path.Combine(_root, "a", "logo.png"), [2]);
         var logoB = WriteFile(Path.Combine(_root, "b", "logo.png"), [3]);
-        var markdown = $"# Doc\n\n![photo](img/photo.png)\n\n![a]({logoA})\n\n![b]({logoB})\n";
+        var markdown = $"# Doc\n\n![photo](img/photo.png)\n\n![again]({photo})\n\n![a]({logoA})\n\n![b]({logoB})\n";
         var zip = Path.Combine(_root, "doc.zip");
 
         DocumentPackager.Export("doc.md", markdown, documentDirectory, Pipeline, zip);
@@ -108,6 +151,16 @@ public sealed class ToolsTests : IDisposable
         Assert.Equal("Say \"hi\" 'there' \U0001F600", result.Output);
         Assert.Equal(1, result.RemovedCount);
         Assert.Equal(4, result.ReplacedCount);
+    }
+
+    [Fact]
+    public void AiStripRemovesSmileyAndTransportEmojiAndTrimsWindowsLines()
+    {
+        var rules = AiStripRules.All.Where(r => r.Id is "emoji" or "trimTrailing" or "collapseBlanks").ToList();
+
+        var result = AiStripEngine.Clean("Hi\U0001F600 \U0001F697  \r\n\r\n\r\n\r\nBye", rules);
+
+        Assert.Equal("Hi \r\n\r\nBye", result.Output);
     }
 
     [Fact]

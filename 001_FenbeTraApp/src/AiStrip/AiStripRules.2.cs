@@ -69,7 +69,8 @@ public static class AiStripRules
     private static (string Result, int Removed) RemoveEmoji(string text)
     {
         static bool IsEmoji(int cp)
-            => (cp >= 0x1F300 && cp <= 0x1F5FF) || (cp >= 0x1F900 && cp <= 0x1F9FF)
+            => (cp >= 0x1F300 && cp <= 0x1F5FF) || (cp >= 0x1F600 && cp <= 0x1F64F)
+                || (cp >= 0x1F680 && cp <= 0x1F6FF) || (cp >= 0x1F900 && cp <= 0x1F9FF)
                 || (cp >= 0x1FA70 && cp <= 0x1FAFF) || (cp >= 0x2600 && cp <= 0x27BF)
                 || (cp >= 0x1F1E6 && cp <= 0x1F1FF) || (cp >= 0x1F3FB && cp <= 0x1F3FF);
         int removed = 0;
@@ -120,9 +121,9 @@ public static class AiStripRules
         // --- Spaces ---
         new() { Id = "nbsp", Group = GroupSpaces, Kind = AiStripRuleKind.Replaced, DefaultEnabled = true, Label = "Non-breaking space (U+00A0) → regular space", Invisible = true, Glyph = "NBSP", Pattern = One(0x00A0), Replace = _ => " " },
         new() { Id = "fancySpaces", Group = GroupSpaces, Kind = AiStripRuleKind.Replaced, DefaultEnabled = true, Label = "Typographic spaces (en/em/thin/hair…) → regular space", Invisible = true, Glyph = "SP", Pattern = Cls(R(0x2000, 0x200A), C(0x202F), C(0x205F), C(0x3000)), Replace = _ => " " },
-        new() { Id = "trimTrailing", Group = GroupSpaces, Kind = AiStripRuleKind.Normal, DefaultEnabled = true, Label = "Trim trailing whitespace at line ends", Pattern = new Regex(@"[ \t]+(?=\n|$)", RegexOptions.Compiled), Replace = _ => "" },
+        new() { Id = "trimTrailing", Group = GroupSpaces, Kind = AiStripRuleKind.Normal, DefaultEnabled = true, Label = "Trim trailing whitespace at line ends", Pattern = new Regex(@"[ \t]+(?=\r?\n|$)", RegexOptions.Compiled), Replace = _ => "" },
         new() { Id = "collapseSpaces", Group = GroupSpaces, Kind = AiStripRuleKind.Normal, DefaultEnabled = false, Label = "Collapse multiple spaces (within a line)", Pattern = new Regex(@"[ \t]{2,}", RegexOptions.Compiled), Replace = _ => " " },
-        new() { Id = "collapseBlanks", Group = GroupSpaces, Kind = AiStripRuleKind.Normal, DefaultEnabled = false, Label = "Max 1 consecutive blank line", Pattern = new Regex(@"\n{3,}", RegexOptions.Compiled), Replace = _ => "\n\n" },
+        new() { Id = "collapseBlanks", Group = GroupSpaces, Kind = AiStripRuleKind.Normal, DefaultEnabled = false, Label = "Max 1 consecutive blank line", Pattern = new Regex(@"(\r?\n){3,}", RegexOptions.Compiled), Replace = m => m.Groups[1].Value + m.Groups[1].Value },
 
         // --- Dashes and hyphens ---
         new() { Id = "emDash", Group = GroupDashes, Kind = AiStripRuleKind.Replaced, DefaultEnabled = true, Label = "Em-dash (U+2014) → \" - \" (spaced)", Pattern = new Regex(@"\s*" + Regex.Escape(C(0x2014)) + @"\s*", RegexOptions.Compiled), Replace = _ => " - " },

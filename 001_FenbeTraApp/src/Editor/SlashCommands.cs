@@ -104,7 +104,8 @@ public static class SlashCommands
         new(
             "/warning",
             "Insert a warning admonition",
-            $"> [!WARNING]{"\n"}> {"\n"}"),
+            $"> [!WARNING]{"\n"}> {"\n"}",
+            caretOffsetInSnippet: 15),
         // An opening and a closing "%%" pair; the caret lands between them.
         new(
             "/comment",

@@ -95,7 +95,9 @@ public sealed partial class DocxRenderer
     {
         // All per-document state is reset on every call, so one renderer instance can build
         // several documents in a row. Drawing ids and numbering ids then restart at 1 in each
-        // package.
+        // package, and parts left by a build that threw are not reused.
+        _numberingPart = null;
+        _footnotesPart = null;
         _baseDirectory = baseDirectory;
         _style = style ?? DocumentStyleProfile.BuiltInDefault;
         _csvDelimiter = csvDelimiter;
@@ -451,6 +453,11 @@ public sealed partial class DocxRenderer
             }
         }
 
+        // An image whose size could not be read (0 x 0) falls back to text too, unless both sizes
+        // were given.
+        if (width <= 0 || height <= 0)
+            return false;
+
         bytes = loaded;
         resolvedPath = path;
         widthEmu = width;
@@ -631,12 +638,22 @@ public sealed partial class DocxRenderer
 
     /// <summary>
     /// Reads the native pixel size with SkiaSharp, which needs no WPF (so exports run in the
-    /// tests); formats it cannot read, such as TIFF, go to WPF's decoder.
+    /// tests); formats it cannot read, such as TIFF, go to WPF's decoder. A file neither can read,
+    /// such as an SVG or a corrupt file, gives 0 x 0.
     /// </summary>
     private static (int Width, int Height) GetImagePixelSize(byte[] imageBytes)
     {
         var info = SkiaSharp.SKBitmap.DecodeBounds(imageBytes);
-        return info.Width > 0 ? (info.Width, info.Height) : GetImagePixelSizeWithWpf(imageBytes);
+        if (info.Width > 0)
+            return (info.Width, info.Height);
+        try
+        {
+            return GetImagePixelSizeWithWpf(imageBytes);
+        }
+        catch (Exception ex) when (ex is IOException or NotSupportedException or FormatException)
+        {
+            return (0, 0);
+        }
     }
 
     /// <summary>Decodes the image to read its native pixel size.</summary>
@@ -1259,6 +1276,10 @@ public sealed partial class DocxRenderer
                     yield return WithColor(BuildRun(ExtractText(link), bold, italic, code), _style!.Colors.LinkText);
                     break;
 
+                case AutolinkInline autolink:
+                    yield return WithColor(BuildRun(autolink.Url, bold, italic, code), _style!.Colors.LinkText);
+                    break;
+
                 case Markdig.Syntax.Inlines.LinkInline image:
                     // Image links land here because the non-image case above catches every other
                     // LinkInline.
@@ -1312,6 +1333,10 @@ public sealed partial class DocxRenderer
                     // Other inline types, such as math or footnote links, are dropped from
                     // headings without any output.
                     yield return BuildRun(ExtractText(link), bold, italic, code);
+                    break;
+
+                case AutolinkInline autolink:
+                    yield return BuildRun(autolink.Url, bold, italic, code);
                     break;
 
                 case TaskList task:

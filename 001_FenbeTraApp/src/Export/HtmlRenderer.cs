@@ -326,6 +326,13 @@ public sealed class HtmlRenderer
             }
         }
 
+        // An image whose size could not be read (0 x 0) falls back to the text, unless both
+        // sizes were given.
+        if (!(resolvedWidthPx > 0 && resolvedHeightPx > 0))
+        {
+            return false;
+        }
+
         name = Path.GetFileName(resolved);
         dataUri = ToDataUri(imageBytes, DetermineMimeType(resolved));
         widthPx = resolvedWidthPx;
@@ -378,12 +385,22 @@ public sealed class HtmlRenderer
 
     /// <summary>
     /// Reads the native pixel size with SkiaSharp, which needs no WPF (so exports run in the
-    /// tests); formats it cannot read, such as TIFF, go to WPF's decoder.
+    /// tests); formats it cannot read, such as TIFF, go to WPF's decoder. A file neither can read,
+    /// such as an SVG or a corrupt file, gives 0 x 0.
     /// </summary>
     private static (int Width, int Height) GetImagePixelSize(byte[] imageBytes)
     {
         var info = SkiaSharp.SKBitmap.DecodeBounds(imageBytes);
-        return info.Width > 0 ? (info.Width, info.Height) : GetImagePixelSizeWithWpf(imageBytes);
+        if (info.Width > 0)
+            return (info.Width, info.Height);
+        try
+        {
+            return GetImagePixelSizeWithWpf(imageBytes);
+        }
+        catch (Exception ex) when (ex is IOException or NotSupportedException or FormatException)
+        {
+            return (0, 0);
+        }
     }
 
     private static (int Width, int Height) GetImagePixelSizeWithWpf(byte[] imageBytes)
@@ -747,9 +764,13 @@ public sealed class HtmlRenderer
                     AppendInlineImage(body, image);
                     break;
                 case LinkInline link:
-                    body.Append($"<a href=\"{HtmlEscape(link.Url ?? "")}\">");
+                    body.Append(LinkStart(link.Url));
                     AppendRuns(body, link);
                     body.Append("</a>");
+                    break;
+                case AutolinkInline autolink:
+                    body.Append(LinkStart(autolink.IsEmail ? "mailto:" + autolink.Url : autolink.Url));
+                    body.Append(HtmlEscape(autolink.Url)).Append("</a>");
                     break;
                 // Back-links inside footnote bodies are skipped. Each list item already gets its
                 // own ↩ link in Build.
@@ -800,6 +821,18 @@ public sealed class HtmlRenderer
     }
 
     private static string HtmlEscape(string text) => System.Net.WebUtility.HtmlEncode(text);
+
+    /// <summary>
+    /// A script URL (javascript:, vbscript: or data:) gets an anchor without an href, so the page
+    /// holds no link that runs script. Browsers skip spaces and control characters in the scheme,
+    /// so those are skipped here too.
+    /// </summary>
+    private static string LinkStart(string? url)
+    {
+        string scheme = new string((url ?? "").Where(c => c > ' ').ToArray());
+        bool isScript = new[] { "javascript:", "vbscript:", "data:" }.Any(s => scheme.StartsWith(s, StringComparison.OrdinalIgnoreCase));
+        return isScript ? "<a>" : $"<a href=\"{HtmlEscape(url ?? "")}\">";
+    }
 
     private static string BuildStyle(DocumentStyleProfile s)
     {

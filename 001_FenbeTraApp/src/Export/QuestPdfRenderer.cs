@@ -831,6 +831,9 @@ public sealed class QuestPdfRenderer
                     case LinkInline { IsImage: false } link:
                         text.Span(ExtractPlainText(link));
                         break;
+                    case AutolinkInline autolink:
+                        text.Span(autolink.Url);
+                        break;
                     case TaskList task:
                         text.Span(task.Checked ? "☑ " : "☐ ");
                         break;

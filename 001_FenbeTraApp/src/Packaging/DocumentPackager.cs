@@ -3,6 +3,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using FenbeTra.App.Markdown.Assets;
 using FenbeTra.App.Rendering;
 
@@ -70,6 +71,10 @@ public static class DocumentPackager
             {
                 // Already under the document: keep its relative path as-is.
                 archivePath = Path.GetRelativePath(baseDirectory, sourcePath).Replace('\\', '/');
+                // An absolute path or file:// URI to it is rewritten to that relative path, so the
+                // package still works after being moved.
+                if (Path.IsPathRooted(asset.Url) || Uri.TryCreate(asset.Url, UriKind.Absolute, out _))
+                    rewritten = ReplaceReference(rewritten, asset.Url, archivePath.Replace(" ", "%20"));
             }
             else
             {
@@ -78,10 +83,9 @@ public static class DocumentPackager
                 var uniqueName = MakeUniqueArchiveName(Path.GetFileName(sourcePath), usedAssetNames);
                 // Forward slashes keep the entry path portable inside the ZIP.
                 archivePath = $"assets/{uniqueName}";
-                // Replace rewrites every occurrence of the URL text, including any appearing
-                // elsewhere in the document. A space, as in "a (2).png", would end a link's
-                // destination, so it is written as %20, which LocalFileLoader decodes.
-                rewritten = rewritten.Replace(asset.Url, archivePath.Replace(" ", "%20"));
+                // A space, as in "a (2).png", would end a link's destination, so it is written as
+                // %20, which LocalFileLoader decodes.
+                rewritten = ReplaceReference(rewritten, asset.Url, archivePath.Replace(" ", "%20"));
             }
 
             // A later asset with the same archive path overwrites the earlier mapping.
@@ -113,6 +117,14 @@ public static class DocumentPackager
 
         return markdown;
     }
+
+    /// <summary>
+    /// Rewrites each occurrence of the URL that stands on its own, between a line start, space,
+    /// '(', '<' or ':' (a chart's "data:") and a line end, space, ')' or '>', so a longer path or
+    /// a word holding the same text is left as written.
+    /// </summary>
+    private static string ReplaceReference(string markdown, string url, string replacement) =>
+        Regex.Replace(markdown, @"(?<![^\s(<:])" + Regex.Escape(url) + @"(?![^\s)>])", _ => replacement);
 
     private static bool IsUnderDirectory(string path, string directory)
     {

@@ -52,10 +52,16 @@ public sealed class FlowDocumentRenderer
     private readonly BlockImageCache _cache;
     /// <summary>
     /// Concurrent because WarmCaches fills it from the thread pool while renders read it on the UI
-    /// thread. Image keys are file stamps, charts use their chart key, and Mermaid entries use a
-    /// "mermaid|" prefix.
+    /// thread. Keys are image file stamps.
     /// </summary>
     private readonly ConcurrentDictionary<string, BitmapImage> _decodedImageCache = new();
+    /// <summary>
+    /// Decoded charts, under their chart key, and Mermaid diagrams, under a "mermaid|" prefix:
+    /// those this render used, and those the last one did. Each render drops what the last one
+    /// did not use, so every edit of a block does not leave its old bitmap behind.
+    /// </summary>
+    private ConcurrentDictionary<string, BitmapImage> _generatedBitmaps = new();
+    private ConcurrentDictionary<string, BitmapImage> _lastRenderGeneratedBitmaps = new();
     /// <summary>
     /// Keyed "{stamp}|{delimiter}", so the same file parsed with another delimiter gets its own
     /// entry.
@@ -159,6 +165,7 @@ public sealed class FlowDocumentRenderer
         _crossReferenceLabels = crossReferenceLabels;
         _style = styleProfile;
         _csvDelimiter = csvDelimiter;
+        (_lastRenderGeneratedBitmaps, _generatedBitmaps) = (_generatedBitmaps, new());
         // The index is built over the whole document before any block renders. Skipping, captions
         // and cross-references to later blocks all consult it.
         _crossReferences = CrossReferenceIndex.Build(document);
@@ -1262,6 +1269,11 @@ public sealed class FlowDocumentRenderer
             },
             LinkInline { IsImage: true } image => RenderImage(image),
             LinkInline link => RenderLink(link),
+            AutolinkInline autolink => new Hyperlink(new Run(autolink.Url))
+            {
+                NavigateUri = TryCreateUri(autolink.IsEmail ? "mailto:" + autolink.Url : autolink.Url),
+                Foreground = BrushFromHex(_style.Colors.LinkText),
+            },
             _ => RenderUnknownInline(inline),
         };
 
@@ -1488,14 +1500,15 @@ public sealed class FlowDocumentRenderer
 
     private BitmapImage GetOrDecodeBitmap(string cacheKey, byte[] pngBytes)
     {
-        if (_decodedImageCache.TryGetValue(cacheKey, out var cached))
+        if (_generatedBitmaps.TryGetValue(cacheKey, out var cached) || _lastRenderGeneratedBitmaps.TryGetValue(cacheKey, out cached))
         {
+            _generatedBitmaps[cacheKey] = cached;
             return cached;
         }
 
         var bitmap = LoadBitmap(pngBytes);
 
-        _decodedImageCache[cacheKey] = bitmap;
+        _generatedBitmaps[cacheKey] = bitmap;
 
         return bitmap;
     }

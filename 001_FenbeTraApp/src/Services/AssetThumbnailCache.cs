@@ -54,6 +54,8 @@ public sealed class AssetThumbnailCache
                 // OnLoad reads the whole file now, leaving no lock on it that would block the user
                 // editing the image.
                 image.CacheOption = BitmapCacheOption.OnLoad;
+                // The platform's own image cache would hand back the old picture of an edited file.
+                image.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
                 image.DecodePixelHeight = ThumbnailDecodePixelHeight;
                 image.UriSource = new Uri(path);
                 image.EndInit();

@@ -56,11 +56,13 @@ public static class ChartSpecParser
         }
 
         // An unknown or missing type falls back to Line rather than failing; scale likewise falls
-        // back to Linear.
+        // back to Linear. Only a member's own name counts, not a number or a comma list.
         var type = values.TryGetValue("type", out var typeRaw) && Enum.TryParse<ChartType>(typeRaw, ignoreCase: true, out var parsedType)
+            && string.Equals(Enum.GetName(parsedType), typeRaw, StringComparison.OrdinalIgnoreCase)
             ? parsedType
             : ChartType.Line;
         var scale = values.TryGetValue("scale", out var scaleRaw) && Enum.TryParse<ChartScale>(scaleRaw, ignoreCase: true, out var parsedScale)
+            && string.Equals(Enum.GetName(parsedScale), scaleRaw, StringComparison.OrdinalIgnoreCase)
             ? parsedScale
             : ChartScale.Linear;
 

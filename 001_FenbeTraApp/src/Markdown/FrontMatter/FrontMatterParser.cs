@@ -29,14 +29,15 @@ public static class FrontMatterParser
             return (EmptyVariables, markdownText);
         }
 
-        // Any line starting with "---" closes the block, including "----" or "---x".
-        int closeIndex = text.IndexOf("\n---", 4, StringComparison.Ordinal);
+        // Any line starting with "---" closes the block, including "----" or "---x". The search
+        // starts at the opener's newline, so a closer right after it gives an empty block.
+        int closeIndex = text.IndexOf("\n---", 3, StringComparison.Ordinal);
         if (closeIndex < 0)
         {
             return (EmptyVariables, markdownText);
         }
 
-        string header = text.Substring(4, closeIndex - 4);
+        string header = closeIndex > 4 ? text.Substring(4, closeIndex - 4) : string.Empty;
         int afterClose = text.IndexOf('\n', closeIndex + 4);
         // The body is everything after the line holding the closing delimiter.
         string body = afterClose >= 0 ? text.Substring(afterClose + 1) : string.Empty;

@@ -9,11 +9,11 @@ namespace FenbeTra.App.Markdown.ImageSize;
 public static class ImageSizeAnnotator
 {
     /// <summary>
-    /// Matches ![alt](url "title" =WxH), =W (a width with an empty height) or =N%. A URL that
-    /// contains whitespace or ')' does not match, and its suffix is left as written.
+    /// Matches ![alt](url "title" =WxH), =Wx or =W (a width with an empty height) or =N%. A URL
+    /// that contains whitespace or ')' does not match, and its suffix is left as written.
     /// </summary>
     private static readonly Regex SizeSuffixPattern = new(
-        @"!\[([^\]]*)\]\(([^\s\)]+)(?:\s+""([^""]*)"")?\s+=(?:(\d+)x(\d*)|(\d+)%)\)",
+        @"!\[([^\]]*)\]\(([^\s\)]+)(?:\s+""([^""]*)"")?\s+=(?:(\d+)x?(\d*)|(\d+)%)\)",
         RegexOptions.Compiled);
     /// <summary>
     /// The marker has to be at the end of the title. P introduces a percentage. An empty height

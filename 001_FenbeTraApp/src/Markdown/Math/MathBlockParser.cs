@@ -39,8 +39,10 @@ public sealed class MathBlockParser : BlockParser
             return BlockState.BreakDiscard;
         }
 
+        // Otherwise text after the opening $$ is the first line, and the block stays open while
+        // TryContinue collects its lines until a closing line.
+        block.Content = rest.TrimStart();
         processor.NewBlocks.Push(block);
-        // Otherwise the block stays open and TryContinue collects its lines until a closing line.
         return BlockState.ContinueDiscard;
     }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using ColorCode;
 using ColorCode.Common;
 using ColorCode.Compilation;
@@ -60,7 +61,7 @@ public static class CodeTokenizer
 
     /// <summary>
     /// Overrides the Write overload that hands over parsed, scoped chunks of the source
-    /// verbatim, and records each chunk with the style of the scope it was written under.
+    /// verbatim, and records each scope's slice of a chunk with the style of that scope.
     /// </summary>
     private sealed class TokenCollectingFormatter : CodeColorizerBase
     {
@@ -79,23 +80,42 @@ public static class CodeTokenizer
 
         protected override void Write(string parsedSourceCode, IList<Scope> scopes)
         {
-            string? foreground = null;
-            bool bold = false, italic = false;
-            // Scopes are applied in order: a later styled scope replaces bold and italic, but
-            // keeps the previous foreground when it has none.
-            foreach (var scope in scopes)
+            // Each scope colours only its own Index..Length slice of the chunk; the text between
+            // scopes is a plain segment.
+            var offset = 0;
+            foreach (var scope in scopes.OrderBy(s => s.Index))
+                offset = WriteScope(parsedSourceCode, scope, offset, null, false, false);
+            AddRun(parsedSourceCode, offset, parsedSourceCode.Length, null, false, false);
+        }
+
+        /// <summary>
+        /// Writes the text from <paramref name="offset"/> to the end of the scope and returns that
+        /// end. Scopes nest: a styled child replaces bold and italic, but keeps its parent's
+        /// foreground when it has none.
+        /// </summary>
+        private int WriteScope(string code, Scope scope, int offset, string? foreground, bool bold, bool italic)
+        {
+            AddRun(code, offset, scope.Index, foreground, bold, italic);
+            if (Styles.Contains(scope.Name))
             {
-                if (Styles.Contains(scope.Name))
-                {
-                    var style = Styles[scope.Name];
-                    if (style.Foreground is not null)
-                        foreground = style.Foreground;
-                    bold = style.Bold;
-                    italic = style.Italic;
-                }
+                var style = Styles[scope.Name];
+                if (style.Foreground is not null)
+                    foreground = style.Foreground;
+                bold = style.Bold;
+                italic = style.Italic;
             }
 
-            _tokens.Add(new CodeToken(parsedSourceCode, foreground, bold, italic));
+            var position = scope.Index;
+            foreach (var child in scope.Children.OrderBy(c => c.Index))
+                position = WriteScope(code, child, position, foreground, bold, italic);
+            AddRun(code, position, scope.Index + scope.Length, foreground, bold, italic);
+            return scope.Index + scope.Length;
+        }
+
+        private void AddRun(string code, int start, int end, string? foreground, bool bold, bool italic)
+        {
+            if (end > start)
+                _tokens.Add(new CodeToken(code[start..end], foreground, bold, italic));
         }
     }
 }
