@@ -17,8 +17,6 @@ namespace FenbeTra.App.Rendering
         internal const int ImageWidth = 700;
         internal const int ImageHeight = 420;
 
-        private const double ChartRenderScale = 1.0;
-
         /// <summary>
         /// Prefers a non-blank legend entry at the same position and otherwise falls back to the Y
         /// column name, so a short or partly empty legend list is allowed.

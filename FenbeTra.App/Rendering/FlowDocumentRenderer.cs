@@ -311,7 +311,7 @@ public sealed class FlowDocumentRenderer
         });
 
     // Decode images (and, for chart/csv, pre-plot) off the UI thread, filling the shared caches that
-    // the block renderers read. Missing files, unpaintable columns and failed plots are left to the
+    // the block renderers read. Missing files, unplottable columns and failed plots are left to the
     // on-demand render paths, which render the existing placeholders.
     private void WarmCaches(MarkdownDocument document, string? baseDirectory, char csvDelimiter)
     {
@@ -1008,12 +1008,10 @@ public sealed class FlowDocumentRenderer
         // keeps showing.
         if (_mermaidRenderer.TryGetError(source, out var error))
         {
-            var errorParagraph = new Paragraph(new Run("[error in mermaid diagram: " + error + "]"))
+            return new Paragraph(new Run("[error in mermaid diagram: " + error + "]"))
             {
                 Foreground = System.Windows.Media.Brushes.Red,
             };
-
-            return errorParagraph;
         }
 
         // The render is requested and a placeholder returned. When the diagram is ready, the
@@ -1032,8 +1030,7 @@ public sealed class FlowDocumentRenderer
 
     private Block RenderCsvBlock(FencedCodeBlock fenced)
     {
-        var raw = fenced.Lines.ToString();
-        var path = raw.Trim();
+        var path = fenced.Lines.ToString().Trim();
 
         if (path.Length == 0)
         {
@@ -1184,7 +1181,7 @@ public sealed class FlowDocumentRenderer
         var image = new Image
         {
             Source = bitmap,
-            MaxWidth = 700,
+            MaxWidth = ChartBitmapRenderer.ImageWidth,
             Stretch = System.Windows.Media.Stretch.Uniform,
             HorizontalAlignment = HorizontalAlignment.Center,
         };
@@ -1428,7 +1425,7 @@ public sealed class FlowDocumentRenderer
     {
         // Assumes each reference link has a resolved footnote; Order is the number shown both here
         // and in the footnote list.
-        return new Run((string)$"[{link.Footnote!.Order}]")
+        return new Run($"[{link.Footnote!.Order}]")
         {
             BaselineAlignment = BaselineAlignment.Superscript,
             FontSize = 10,
