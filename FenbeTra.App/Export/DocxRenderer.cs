@@ -21,10 +21,9 @@ using FenbeTra.App.Rendering;
 using FenbeTra.App.Services;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
-using ColorValue = DocumentFormat.OpenXml.Wordprocessing.Color;
 using Drawing = DocumentFormat.OpenXml.Drawing;
 using Pictures = DocumentFormat.OpenXml.Drawing.Pictures;
-using X = DocumentFormat.OpenXml.Drawing.Wordprocessing;
+using DW = DocumentFormat.OpenXml.Drawing.Wordprocessing;
 using W = DocumentFormat.OpenXml.Wordprocessing;
 
 namespace FenbeTra.App.Export;
@@ -37,7 +36,7 @@ public sealed partial class DocxRenderer
 {
     // OpenXML's native unit: English Metric Unit (EMU). WPF measures pixels at 96 per inch,
     // so one CSS/screen pixel corresponds to exactly 914400 / 96 = 9525 EMU.
-    private const long EmuPerPixel = (long)9525;
+    private const long EmuPerPixel = 9525;
 
     // Cap for a natural-size image (no explicit width). Larger images can still be
     // set explicitly with {width=N%} or {width=Npx}.
@@ -114,10 +113,10 @@ public sealed partial class DocxRenderer
         {
             _mainPart = package.AddMainDocumentPart();
             _mainPart.Document = new DocumentFormat.OpenXml.Wordprocessing.Document();
-            var body_ = _mainPart.Document.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.Body());
+            var documentBody = _mainPart.Document.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.Body());
 
             foreach (var block in document)
-                RenderBlock(body_, block, indentLevel: 0);
+                RenderBlock(documentBody, block, indentLevel: 0);
 
             _mainPart.Document.Save();
             // The numbering and footnotes parts exist only when a list or footnote created them,
@@ -282,7 +281,7 @@ public sealed partial class DocxRenderer
         // Render the alert's child blocks through the normal path, then give every
         // paragraph they produced the same left border and background shading as the
         // heading row above.
-        var firstChildParagraphIndex = body.ChildElements.Count;
+        var firstChildIndex = body.ChildElements.Count;
         foreach (var child in alert)
             RenderBlock(body, child, indentLevel);
 
@@ -290,7 +289,7 @@ public sealed partial class DocxRenderer
         // elements get the border, so a table or other non-paragraph child inside the admonition
         // stays unstyled. Any paragraph border a child set itself, such as a thematic break line,
         // is replaced.
-        foreach (var paragraph in body.ChildElements.Skip(firstChildParagraphIndex).OfType<DocumentFormat.OpenXml.Wordprocessing.Paragraph>().ToList())
+        foreach (var paragraph in body.ChildElements.Skip(firstChildIndex).OfType<DocumentFormat.OpenXml.Wordprocessing.Paragraph>().ToList())
         {
             paragraph.ParagraphProperties ??= new DocumentFormat.OpenXml.Wordprocessing.ParagraphProperties();
             paragraph.ParagraphProperties.ParagraphBorders = new DocumentFormat.OpenXml.Wordprocessing.ParagraphBorders(new OpenXmlElement[]
@@ -353,7 +352,7 @@ public sealed partial class DocxRenderer
         if (!TryLoadAndSizeImage(image, out var bytes, out var resolvedPath, out var widthEmu, out var heightEmu))
         {
             // Fall back to the alt-text override, else the image URL, as plain text.
-            var altOverride = ImageSizeAnnotator.TryExtractSize(image.Title).Item1;
+            var altOverride = ImageSizeAnnotator.TryExtractSize(image.Title).Title;
             return new DocumentFormat.OpenXml.Wordprocessing.Paragraph(new OpenXmlElement[]
             {
                 new W.Run(new OpenXmlElement[]
@@ -476,7 +475,7 @@ public sealed partial class DocxRenderer
         if (!TryLoadAndSizeImage(image, out var bytes, out var resolvedPath, out var widthEmu, out var heightEmu))
         {
             // Fall back to the alt-text override, else the image URL, as plain text.
-            var altOverride = ImageSizeAnnotator.TryExtractSize(image.Title).Item1;
+            var altOverride = ImageSizeAnnotator.TryExtractSize(image.Title).Title;
             // The fallback text keeps the emphasis of the surrounding text, so it reads as part of
             // the sentence.
             return BuildRun(altOverride ?? image.Url ?? "", bold, italic, code);
@@ -512,10 +511,10 @@ public sealed partial class DocxRenderer
 
         var (inlineWidth, inlineHeight) = GetImagePixelSize(png);
         // The bitmap's pixel size is divided by 3 before the 9525 EMU per pixel conversion. For
-        // example, 300 px becomes 100 px, which is 952500 EMU (1 inch). There is no width cap for
+        // example, 300 px becomes 100 px, which is 952500 EMU. There is no width cap for
         // inline math.
-        long widthEmu = (long)(inlineWidth / 3.0 * 9525.0);
-        long heightEmu = (long)(inlineHeight / 3.0 * 9525.0);
+        long widthEmu = (long)(inlineWidth / 3.0 * EmuPerPixel);
+        long heightEmu = (long)(inlineHeight / 3.0 * EmuPerPixel);
 
         var relId = AddImagePart(png, DocumentFormat.OpenXml.Packaging.ImagePartType.Png);
         var drawingId = _nextDrawingId++;
@@ -582,12 +581,12 @@ public sealed partial class DocxRenderer
     private static DocumentFormat.OpenXml.Wordprocessing.Drawing BuildImageDrawing(string relationshipId, string name, long widthEmu, long heightEmu, uint drawingId) =>
         new(new OpenXmlElement[]
         {
-            new X.Inline(new OpenXmlElement[]
+            new DW.Inline(new OpenXmlElement[]
             {
-                new X.Extent { Cx = widthEmu, Cy = heightEmu },
-                new X.EffectExtent { LeftEdge = 0L, TopEdge = 0L, RightEdge = 0L, BottomEdge = 0L },
-                new X.DocProperties { Id = drawingId, Name = name },
-                new X.NonVisualGraphicFrameDrawingProperties(new OpenXmlElement[]
+                new DW.Extent { Cx = widthEmu, Cy = heightEmu },
+                new DW.EffectExtent { LeftEdge = 0L, TopEdge = 0L, RightEdge = 0L, BottomEdge = 0L },
+                new DW.DocProperties { Id = drawingId, Name = name },
+                new DW.NonVisualGraphicFrameDrawingProperties(new OpenXmlElement[]
                 {
                     new Drawing.GraphicFrameLocks { NoChangeAspect = true }
                 }),
@@ -681,8 +680,8 @@ public sealed partial class DocxRenderer
 
         // The rendering is scaled down to a third of its pixel size, then the width
         // is capped so wide equations can't overflow the page.
-        long widthEmu = (long)((mw / 3.0) * 9525.0);
-        long heightEmu = (long)((mh / 3.0) * 9525.0);
+        long widthEmu = (long)((mw / 3.0) * EmuPerPixel);
+        long heightEmu = (long)((mh / 3.0) * EmuPerPixel);
         // Example: a 1800 px wide render gives 600 * 9525 = 5715000 EMU. The scale is 3810000 /
         // 5715000 ≈ 0.667, and the height shrinks by the same factor.
         if (widthEmu > BlockMathMaxWidthEmu)
@@ -728,8 +727,8 @@ public sealed partial class DocxRenderer
         double scale = MermaidBlockOptions.ParseScale(fenced.Arguments);
         // Example: 600 px at scale 1.5 gives 600 * 9525 * 1.5 = 8572500 EMU. The cap of 5080000
         // then applies a factor of about 0.593 to both dimensions.
-        long widthEmu = (long)(cachedWidth * 9525.0 * scale);
-        long heightEmu = (long)(cachedHeight * 9525.0 * scale);
+        long widthEmu = (long)(cachedWidth * EmuPerPixel * scale);
+        long heightEmu = (long)(cachedHeight * EmuPerPixel * scale);
         if (widthEmu > MermaidMaxWidthEmu)
         {
             var adjust = (double)MermaidMaxWidthEmu / widthEmu;
@@ -1141,10 +1140,10 @@ public sealed partial class DocxRenderer
     {
         // The 9350 twips are split evenly and the remainder is dropped. For example, 3 columns get
         // 3116 twips each.
-        int naturalWidth = 9350 / Math.Max(1, columnCount);
+        int columnWidth = 9350 / Math.Max(1, columnCount);
         var grid = new DocumentFormat.OpenXml.Wordprocessing.TableGrid();
         for (int i = 0; i < columnCount; i++)
-            grid.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.GridColumn { Width = naturalWidth.ToString() });
+            grid.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.GridColumn { Width = columnWidth.ToString() });
         return grid;
     }
 
@@ -1352,8 +1351,8 @@ public sealed partial class DocxRenderer
         {
             // The visible text combines the category label with the entry number. An unknown label
             // becomes italic "[unresolved: ...]" text so that it can be seen.
-            var safety = CrossReferenceLabels.Default.For(entry.Category);
-            return WithColor(BuildRun($"{safety} {entry.Number}", bold: false, italic: false, code: false), _style!.Colors.LinkText);
+            var prefix = CrossReferenceLabels.Default.For(entry.Category);
+            return WithColor(BuildRun($"{prefix} {entry.Number}", bold: false, italic: false, code: false), _style!.Colors.LinkText);
         }
 
         return BuildRun("[unresolved: " + xref.Label + "]", bold: false, italic: true, code: false);
@@ -1361,7 +1360,7 @@ public sealed partial class DocxRenderer
 
     private static DocumentFormat.OpenXml.Wordprocessing.Run WithColor(DocumentFormat.OpenXml.Wordprocessing.Run run, string colorHex)
     {
-        run.RunProperties!.Color = new ColorValue { Val = HexColor(colorHex) };
+        run.RunProperties!.Color = new W.Color { Val = HexColor(colorHex) };
         return run;
     }
 
@@ -1379,7 +1378,7 @@ public sealed partial class DocxRenderer
     }
 
     /// <summary>
-    /// Accepts a hex color with or without a leading '#' - ColorValue.Val expects the
+    /// Accepts a hex color with or without a leading '#' - W.Color.Val expects the
     /// bare hex digits only.
     /// </summary>
     private static string HexColor(string hex) => hex.TrimStart('#');

@@ -1,15 +1,12 @@
-using System.Buffers.Binary;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Windows.Media;
 using Markdig;
 using Markdig.Extensions.Alerts;
 using Markdig.Extensions.Footnotes;
 using Markdig.Extensions.Tables;
 using Markdig.Extensions.TaskLists;
-using Markdig.Helpers;
 using Markdig.Syntax;
 using Markdig.Syntax.Inlines;
 using FenbeTra.App.Markdown.Admonition;
@@ -42,7 +39,7 @@ public sealed class HtmlRenderer
     /// <summary>
     /// Natural-size images wider than this are shrunk to it: 200 pt × 1.333 ≈ 266.67 px.
     /// </summary>
-    private const double MaxInlineWidthPx = 200 * PxPerPoint;
+    private const double MaxNaturalWidthPx = 200 * PxPerPoint;
 
     /// <summary>
     /// Percentage image widths resolve against this fixed width, since export has no layout pass.
@@ -318,9 +315,9 @@ public sealed class HtmlRenderer
 
             // Only natural sizes are clamped. For example, 800×600 becomes 266.67×200. Explicit
             // and percent sizes are left as given.
-            if (resolvedWidthPx > MaxInlineWidthPx)
+            if (resolvedWidthPx > MaxNaturalWidthPx)
             {
-                double scale = MaxInlineWidthPx / resolvedWidthPx;
+                double scale = MaxNaturalWidthPx / resolvedWidthPx;
                 resolvedWidthPx *= scale;
                 resolvedHeightPx *= scale;
             }
@@ -520,8 +517,8 @@ public sealed class HtmlRenderer
             return;
         }
 
-        IReadOnlyList<IReadOnlyList<string>> task = CsvParser.Parse(Encoding.UTF8.GetString(csvBytes), _csvDelimiter);
-        byte[]? png = ChartBitmapRenderer.TryRender(spec, task);
+        IReadOnlyList<IReadOnlyList<string>> rows = CsvParser.Parse(Encoding.UTF8.GetString(csvBytes), _csvDelimiter);
+        byte[]? png = ChartBitmapRenderer.TryRender(spec, rows);
         if (png is null)
         {
             body.Append($"<p{idAttr}><em>[chart: could not plot columns '{HtmlEscape(spec.XColumn)}'/'{HtmlEscape(string.Join("', '", spec.YColumns))}' from {HtmlEscape(spec.DataPath)}]</em></p>\n");
@@ -628,13 +625,13 @@ public sealed class HtmlRenderer
     {
         body.Append($"<table{IdAttr(table)}>\n");
         bool first = true;
-        foreach (Block row in table)
+        foreach (Block block in table)
         {
-            if (row is not TableRow cells) continue;
+            if (block is not TableRow row) continue;
             // The first row is always a header, even if Markdig did not flag it.
-            bool isHeader = first || cells.IsHeader;
+            bool isHeader = first || row.IsHeader;
             body.Append("<tr>");
-            foreach (Block cellBlock in cells)
+            foreach (Block cellBlock in row)
             {
                 if (cellBlock is not TableCell cell) continue;
 
@@ -829,8 +826,8 @@ public sealed class HtmlRenderer
     /// </summary>
     private static string LinkStart(string? url)
     {
-        string scheme = new string((url ?? "").Where(c => c > ' ').ToArray());
-        bool isScript = new[] { "javascript:", "vbscript:", "data:" }.Any(s => scheme.StartsWith(s, StringComparison.OrdinalIgnoreCase));
+        string compactUrl = new string((url ?? "").Where(c => c > ' ').ToArray());
+        bool isScript = new[] { "javascript:", "vbscript:", "data:" }.Any(s => compactUrl.StartsWith(s, StringComparison.OrdinalIgnoreCase));
         return isScript ? "<a>" : $"<a href=\"{HtmlEscape(url ?? "")}\">";
     }
 
