@@ -51,7 +51,7 @@ namespace FenbeTra.App
 
         private void OnWebsiteLinkClick(object sender, RoutedEventArgs e)
         {
-            // UseShellExecute is needed on .NET 8 to open a URL in the default browser; without it
+            // UseShellExecute is needed on .NET to open a URL in the default browser; without it
             // Process.Start tries to run the URL as an executable and throws.
             Process.Start(new ProcessStartInfo(WebsiteUrl) { UseShellExecute = true });
         }

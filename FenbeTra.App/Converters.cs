@@ -28,15 +28,15 @@ public sealed class PreviewLoadingVisibilityConverter : IMultiValueConverter
     public static readonly PreviewLoadingVisibilityConverter Instance = new();
 
     /// <summary>
-    /// Shows the loading indicator only while loading is true and the load token is still 0.
+    /// Shows the loading indicator only while loading is true and no preview has rendered yet (render count 0).
     /// </summary>
     public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
     {
         bool isLoading = values.Length > 0 && values[0] is bool b && b;
-        // A missing or non-int second value counts as token 0, so a bool binding alone can still
+        // A missing or non-int second value counts as render count 0, so a bool binding alone can still
         // show the indicator.
-        int loadToken = values.Length > 1 && values[1] is int i ? i : 0;
-        return isLoading && loadToken == 0 ? Visibility.Visible : Visibility.Collapsed;
+        int renderCount = values.Length > 1 && values[1] is int i ? i : 0;
+        return isLoading && renderCount == 0 ? Visibility.Visible : Visibility.Collapsed;
     }
 
     public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)

@@ -8,8 +8,8 @@ namespace FenbeTra.App;
 /// <summary>
 /// Colours an icon-rail button with the active brush (<c>DockIconActiveBrush</c>) when the
 /// bound <c>ActiveDockPanel</c> value equals the button's <c>CommandParameter</c>, and the
-/// default rail brush (<c>DockIconBrush</c>) otherwise. Falls back to gray when neither
-/// resource can be found.
+/// default rail brush (<c>DockIconBrush</c>) otherwise. Falls back to gray when the chosen
+/// resource cannot be found.
 /// </summary>
 public sealed class DockIconForegroundConverter : IValueConverter
 {

@@ -34,7 +34,7 @@ namespace FenbeTra.App
             this.SummaryText.Text = warnings.Count switch
             {
                 0 => "No issues found.",
-                1 => $"1 issue found. Double-click it to jump to that line.",
+                1 => "1 issue found. Double-click it to jump to that line.",
                 _ => $"{warnings.Count} issues found. Double-click one to jump to that line.",
             };
         }

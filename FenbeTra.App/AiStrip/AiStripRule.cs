@@ -8,7 +8,7 @@ namespace FenbeTra.App.AiStrip;
 public sealed class AiStripRule
 {
     /// <summary>
-    /// Id is not read by the engine or the grouping code shown.
+    /// Not read by the engine; the AI-strip dialog and the saved preferences name enabled rules by it.
     /// </summary>
     public required string Id { get; init; }       // 고유 식별자
     public required string Label { get; init; }    // 설정 UI에 보여줄 이름

@@ -7,7 +7,7 @@ namespace FenbeTra.App.Services;
 public sealed record DocumentStyleProfile
 {
     /// <summary>
-    /// Starts at 1, presumably for saved profiles.
+    /// The version of the profile file format; 1 for the current one.
     /// </summary>
     public int SchemaVersion { get; init; } = 1;
     public string Name { get; init; } = "Default";
