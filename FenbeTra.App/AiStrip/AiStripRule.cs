@@ -15,7 +15,7 @@ public sealed class AiStripRule
     public required string Group { get; init; }    // 설정 UI의 그룹 이름
     public required AiStripRuleKind Kind { get; init; }
     public bool DefaultEnabled { get; init; }
-    /// <summary>히스토리 패널 하이라이트에서 매칭된 텍스트 대신 <see cref="Glyph"/>를 표시할지 여부.</summary>
+    /// <summary>AI 서식 제거 대화 상자의 하이라이트에서 매칭된 텍스트 대신 <see cref="Glyph"/>를 표시할지 여부.</summary>
     public bool Invisible { get; init; }
     /// <summary>
     /// The glyph is shown only when Invisible is set. A null glyph prints as "[]".

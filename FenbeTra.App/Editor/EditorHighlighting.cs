@@ -34,8 +34,8 @@ public static class EditorHighlighting
             .GetManifestResourceStream("FenbeTra.App.Editor.MarkdownHighlighting.xshd")
                 ?? throw new InvalidOperationException("Embedded resource FenbeTra.App.Editor.MarkdownHighlighting.xshd not found.");
         using var reader = new XmlTextReader(stream);
-        // Registering against HighlightingManager.Instance lets the definition resolve rule sets
-        // it imports by name.
+        // Passing HighlightingManager.Instance as the resolver lets the definition resolve rule
+        // sets it imports by name.
         _definition = HighlightingLoader.Load(reader, HighlightingManager.Instance);
         return _definition;
     }
@@ -75,8 +75,8 @@ public static class EditorHighlighting
 
     private static readonly (string Name, Color Color)[] DarkPalette =
     [
-        // Plain RGB values chosen for legibility against the dark preview
-        // surface, not derived from CSS variables at runtime.
+        // Plain RGB values chosen for legibility against the dark editor
+        // background, not derived from CSS variables at runtime.
         ("Heading", Color.FromRgb(0x4F, 0xC1, 0xFF)),
         ("InlineCode", Color.FromRgb(0xCE, 0x91, 0x78)),
         ("CodeBlock", Color.FromRgb(0x6A, 0x99, 0x55)),

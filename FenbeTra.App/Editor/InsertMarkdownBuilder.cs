@@ -138,7 +138,7 @@ public static class InsertMarkdownBuilder
     private static string BuildNotesTable(IReadOnlyList<string> images, bool includeHeader)
     {
         var rows = images.Select(image => (IReadOnlyList<string>)[image, ""]).ToList();
-        var header = includeHeader ? (IReadOnlyList<string>)["Image", "Notes"] : rows[0];
+        var header = includeHeader ? ["Image", "Notes"] : rows[0];
         return Table(header, includeHeader ? rows : rows.Skip(1));
     }
 

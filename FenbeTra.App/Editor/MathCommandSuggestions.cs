@@ -3,8 +3,8 @@ using System.Collections.Generic;
 namespace FenbeTra.App.Editor;
 
 /// <summary>
-/// The LaTeX/MathJax command inventory offered after typing "\" inside a math span. The wizard can
-/// only inject plain text (AvalonEdit has no WYSIWYG widget story), so commands with an argument
+/// The LaTeX/MathJax command inventory offered after typing "\" inside a math span. The completion
+/// list can only insert plain text (AvalonEdit has no inline widgets), so commands with an argument
 /// insert with an "{}" placeholder and the caret lands inside the braces; symbol-only commands
 /// insert with a trailing space.
 /// </summary>

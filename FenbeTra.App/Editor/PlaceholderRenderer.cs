@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Media;
+using FenbeTra.App.Services;
 using ICSharpCode.AvalonEdit.Editing;
 using ICSharpCode.AvalonEdit.Rendering;
 
@@ -10,7 +11,7 @@ namespace FenbeTra.App.Editor;
 
 /// <summary>
 /// Draws a faint "Start typing…" hint inside the editor's viewport while the document is completely
-/// empty, and - while the "Syntax help" setting is on - per-trigger hints for the supported
+/// empty, and - while the "Syntax suggestions" setting is on - per-trigger hints for the supported
 /// syntaxes (see SyntaxSuggestionTriggers for the exact caret context each one fires in).
 /// Registered as an AvalonEdit background renderer instead of a TextBox watermark, so the text
 /// scrolls with the document and disappears the moment any text exists - real placeholder behavior,
@@ -106,7 +107,7 @@ public sealed class PlaceholderRenderer : IBackgroundRenderer
             CultureInfo.CurrentCulture,
             FlowDirection.LeftToRight,
             typeface,
-            fontSize > 0 ? fontSize : 14,
+            fontSize > 0 ? fontSize : AppPreferences.DefaultEditorFontSize,
             TextBrush,
             VisualTreeHelper.GetDpi(textView).PixelsPerDip);
         drawingContext.DrawText(formatted, origin);

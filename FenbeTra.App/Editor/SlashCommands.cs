@@ -48,7 +48,7 @@ public static class SlashCommands
         new(
             "/codeblock",
             "Insert a fenced code block",
-            $"```{"\n"}{"\n"}```{"\n"}",
+            "```\n\n```\n",
             caretOffsetInSnippet: 4,
             aliases: ["code", "cb"]),
         new(
@@ -65,13 +65,13 @@ public static class SlashCommands
         new(
             "/table",
             "Insert a table",
-            $"| {"Column 1"} | {"Column 2"} |{"\n"}| --- | --- |{"\n"}| {"Value 1"} | {"Value 2"} |{"\n"}",
+            "| Column 1 | Column 2 |\n| --- | --- |\n| Value 1 | Value 2 |\n",
             caretOffsetInSnippet: 2,
             aliases: ["tbl"]),
         new(
             "/divider",
             "Insert a horizontal divider",
-            $"---{"\n"}",
+            "---\n",
             aliases: ["line", "hr", "divide"]),
         new(
             "/image",
@@ -87,7 +87,7 @@ public static class SlashCommands
         new(
             "/math",
             "Insert a block LaTeX formula",
-            $"$${"\n"}{"\n"}$${"\n"}",
+            "$$\n\n$$\n",
             caretOffsetInSnippet: 3,
             aliases: ["eq"]),
         new(
@@ -99,12 +99,12 @@ public static class SlashCommands
         new(
             "/mermaid",
             "Insert a Mermaid diagram",
-            $"```mermaid{"\n"}flowchart LR{"\n"}    A[Start] --> B[End]{"\n"}```{"\n"}",
+            "```mermaid\nflowchart LR\n    A[Start] --> B[End]\n```\n",
             aliases: ["diag"]),
         new(
             "/warning",
             "Insert a warning admonition",
-            $"> [!WARNING]{"\n"}> {"\n"}",
+            "> [!WARNING]\n> \n",
             caretOffsetInSnippet: 15),
         // An opening and a closing "%%" pair; the caret lands between them.
         new(
@@ -119,7 +119,7 @@ public static class SlashCommands
         new(
             "/frontmatter",
             "Insert document metadata (title page + {{variable}} values)",
-            $"---{"\n"}Title: {"\n"}Author: {"\n"}Date: {"\n"}---{"\n"}",
+            "---\nTitle: \nAuthor: \nDate: \n---\n",
             caretOffsetInSnippet: 11,
             aliases: ["yaml", "meta", "metadata"]),
     ];

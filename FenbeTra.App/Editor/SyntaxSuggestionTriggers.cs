@@ -6,7 +6,7 @@ using ICSharpCode.AvalonEdit.Document;
 namespace FenbeTra.App.Editor;
 
 /// <summary>
-/// "Trigger guidance, not forced UI" - decides when to surface a contextual hint for one of the
+/// Decides when to surface a contextual hint for one of the
 /// supported syntaxes (math, a sized/aligned image, a sized Mermaid fence, references, table
 /// captions), purely from the text around the caret. EditorView's TextEntered handler uses these
 /// to decide WHICH syntax's completion list/hint to surface; PlaceholderRenderer just reuses the
@@ -46,7 +46,7 @@ public static class SyntaxSuggestionTriggers
     }
 
     /// <summary>
-    /// "Math command suggestions" - true only right where typing a command name is actually useful:
+    /// True only right where typing a command name is actually useful:
     /// the caret is sitting in an EMPTY math span (nothing typed between the delimiters yet),
     /// either just after a freshly inserted inline "$$" pair or on a blank line directly
     /// below an opening "<c>$$</c>" fence (only blank lines between).

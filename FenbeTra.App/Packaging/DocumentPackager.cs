@@ -78,7 +78,7 @@ public static class DocumentPackager
             }
             else
             {
-                // Outside the document's folder (absolute path or file:// URI) — tucking it
+                // Outside the document's folder (a "../" path, an absolute path or a file:// URI) — tucking it
                 // into assets/ is the only place it can live inside the package.
                 var uniqueName = MakeUniqueArchiveName(Path.GetFileName(sourcePath), usedAssetNames);
                 // Forward slashes keep the entry path portable inside the ZIP.
