@@ -48,8 +48,7 @@ public static class ChartSpecParser
 
         // "a, ,b" yields two columns, so an all-comma value like ", ," leaves none and fails.
         var yColumns = yRaw
-            .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-            .ToArray();
+            .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         if (yColumns.Length == 0)
         {
             return null;

@@ -1,8 +1,8 @@
 namespace FenbeTra.App.Markdown.CrossReferences;
 
 /// <summary>
-/// Maps a cross-reference category to its URL-safe token. The token is what the inline parser recognises
-/// right before a '/', so adding a category means adding its prefix here.
+/// Maps a cross-reference category to its label prefix: ids such as "fig:x" begin with it and a ':'.
+/// CrossReferenceInlineParser keeps its own prefix table, so a new category needs both.
 /// </summary>
 public static class CrossReferenceCategoryExtensions
 {

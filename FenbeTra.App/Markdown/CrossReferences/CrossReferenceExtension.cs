@@ -4,8 +4,8 @@ using Markdig.Renderers;
 namespace FenbeTra.App.Markdown.CrossReferences;
 
 /// <summary>
-/// Adds [title](fig/&lt;name&gt;), [title](eq/&lt;name&gt;) and [title](tbl/&lt;name&gt;) inline
-/// syntax for cross-references to numbered figures, equations and tables.
+/// Adds @fig:&lt;name&gt;, @eq:&lt;name&gt; and @tbl:&lt;name&gt; inline syntax for cross-references
+/// to numbered figures, equations and tables.
 /// </summary>
 public sealed class CrossReferenceExtension : IMarkdownExtension
 {
@@ -15,7 +15,7 @@ public sealed class CrossReferenceExtension : IMarkdownExtension
         // more than once.
         if (!pipeline.InlineParsers.Contains<CrossReferenceInlineParser>())
         {
-            // Insert at 0 so [text](fig/x) is claimed by this inline parser before LinkInlineParser sees it.
+            // Insert at 0 so "@fig:x" is claimed by this parser before the built-in inline parsers see the '@'.
             pipeline.InlineParsers.Insert(0, new CrossReferenceInlineParser());
         }
     }

@@ -47,7 +47,7 @@ public sealed class CrossReferenceIndex
     /// <summary>True when the block was consumed as the caption paragraph of a table.</summary>
     public bool IsConsumed(Block block) => _consumedBlocks.Contains(block);
 
-    /// <summary>The caption text following a table's [tbl:] marker (null if none).</summary>
+    /// <summary>The text after "Table:" in the paragraph that captions the table (null if none).</summary>
     public string? GetTableCaption(Block tableOwner) =>
         _tableCaptions.GetValueOrDefault(tableOwner);
 

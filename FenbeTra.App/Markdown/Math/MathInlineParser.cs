@@ -14,7 +14,7 @@ public sealed class MathInlineParser : InlineParser
     {
         var start = slice.Start;
 
-        // Don't swallow the opening $$ of a block_math (let the block parser handle it).
+        // Don't swallow the opening $$ of a math block (let MathBlockParser handle it).
         if (slice.PeekChar(1) == '$')
             return false;
 
