@@ -5,6 +5,7 @@ using System.Windows;
 using Microsoft.Extensions.DependencyInjection;
 using FenbeTra.App.Export;
 using FenbeTra.App.Markdown;
+using FenbeTra.App.Markdown.Csv;
 using QuestPDF.Fluent;
 using QuestPDF.Infrastructure;
 using FenbeTra.App.Rendering;
@@ -85,7 +86,7 @@ public partial class App : Application
         // Resolve the startup theme first so the initial resources are set correctly,
         // then apply it again once the window exists so the window picks it up too.
         var preferences = Services.GetRequiredService<PreferencesService>().Load();
-        // An unknown or missing saved theme name falls back to Light instead of failing startup.
+        // An unknown or missing saved theme name falls back to BlueprintLight instead of failing startup.
         var startupTheme = AppThemeManager.TryParse(preferences.Theme, out var parsedTheme)
             ? parsedTheme
             : AppThemeKind.BlueprintLight;
@@ -204,7 +205,7 @@ public partial class App : Application
             // message, and no output file is written. QuestPDF lays the pages out only while
             // generating, so the PDF is generated here, before the output file is opened.
             var document = await Services.GetRequiredService<QuestPdfRenderer>()
-                .BuildAsync(markdown, pipeline, pageSetup, documentDirectory, styleProfile, File.GetLastWriteTime(inputPath), ',');
+                .BuildAsync(markdown, pipeline, pageSetup, documentDirectory, styleProfile, File.GetLastWriteTime(inputPath), CsvDelimiter.Comma.ToChar());
             pdf = document.GeneratePdf();
         }
         catch (Exception ex)

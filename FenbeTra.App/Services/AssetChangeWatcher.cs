@@ -12,7 +12,7 @@ public sealed class AssetChangeWatcher : IDisposable
 {
     private readonly Dictionary<string, FileSystemWatcher> _watchers = new(StringComparer.OrdinalIgnoreCase);
 
-    /// <summary>Raised on the watcher's thread; <c>path</c> is the changed file's full path.</summary>
+    /// <summary>Raised on the watcher's thread; the argument is the changed file's full path.</summary>
     public event EventHandler<string>? Changed;
 
     /// <summary>

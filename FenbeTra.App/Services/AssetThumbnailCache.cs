@@ -62,7 +62,7 @@ public sealed class AssetThumbnailCache
                 // Freezing lets an image built on a worker thread be used on the UI thread.
                 image.Freeze();
             }
-            catch (Exception ex) when (ex is IOException or NotSupportedException or UnauthorizedAccessException or System.IO.FileFormatException)
+            catch (Exception ex) when (ex is IOException or NotSupportedException or UnauthorizedAccessException or FileFormatException)
             {
                 // Skip the thumbnail when the image file is missing or corrupt.
                 return;

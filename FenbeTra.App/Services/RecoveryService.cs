@@ -41,8 +41,8 @@ public sealed class RecoveryService
         Path.Combine(_recoveryDirectory, SlotName(currentFilePath) + ".md");
 
     public void Save(string? currentFilePath, string content) =>
-        // No-BOM UTF8 rather than the writer's BOM-detecting UTF8 (which would
-        // prepend a spurious U+FEFF to every recovered document that had no BOM).
+        // UTF-8 without a byte-order mark, so a recovered document never gains a U+FEFF it did
+        // not have.
         AtomicFile.WriteAllText(PathFor(currentFilePath), content, new UTF8Encoding(false));
 
     public void Clear(string? currentFilePath)
