@@ -29,7 +29,7 @@ public sealed class ImageBlockExportTests : IDisposable
         var (text, images) = Export(format, markdown, new BlockImageCache());
 
         Assert.Equal(3, images.Count);
-        Assert.All(images, png => Assert.Equal(PngSignature, png.Take(8)));
+        Assert.All(images, png => Assert.Equal(PngSignature, png.Take(PngSignature.Length)));
         Assert.DoesNotContain("[invalid LaTeX", text);
     }
 

@@ -67,7 +67,7 @@ public class CompletionWindow
 
     public CompletionList CompletionList { get; } = new();
 
-    /// <summary>Start of the text the chosen entry replaces; the caret at Show by default.</summary>
+    /// <summary>Start of the text the chosen entry replaces; the caret when the window is made, by default.</summary>
     public int StartOffset { get; set; }
 
     /// <summary>End of that text: the caret, as it moves while the user types.</summary>
