@@ -112,8 +112,8 @@ public sealed partial class DocxRenderer
         using (var package = WordprocessingDocument.Create(stream, WordprocessingDocumentType.Document))
         {
             _mainPart = package.AddMainDocumentPart();
-            _mainPart.Document = new DocumentFormat.OpenXml.Wordprocessing.Document();
-            var documentBody = _mainPart.Document.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.Body());
+            _mainPart.Document = new W.Document();
+            var documentBody = _mainPart.Document.AppendChild(new W.Body());
 
             foreach (var block in document)
                 RenderBlock(documentBody, block, indentLevel: 0);
@@ -181,15 +181,15 @@ public sealed partial class DocxRenderer
                 break;
 
             case ThematicBreakBlock:
-                body.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.Paragraph(new OpenXmlElement[]
+                body.AppendChild(new W.Paragraph(new OpenXmlElement[]
                 {
-                    new DocumentFormat.OpenXml.Wordprocessing.ParagraphProperties(new OpenXmlElement[]
+                    new W.ParagraphProperties(new OpenXmlElement[]
                     {
-                        new DocumentFormat.OpenXml.Wordprocessing.ParagraphBorders(new OpenXmlElement[]
+                        new W.ParagraphBorders(new OpenXmlElement[]
                         {
-                            new DocumentFormat.OpenXml.Wordprocessing.BottomBorder
+                            new W.BottomBorder
                             {
-                                Val = DocumentFormat.OpenXml.Wordprocessing.BorderValues.Single,
+                                Val = W.BorderValues.Single,
                                 Size = 6,
                                 Color = HexColor(_style!.Colors.DividerLine)
                             }
@@ -261,7 +261,7 @@ public sealed partial class DocxRenderer
         var border = HexColor(borderHex);
         var background = HexColor(backgroundHex);
 
-        var headingParagraph = new DocumentFormat.OpenXml.Wordprocessing.Paragraph(new OpenXmlElement[]
+        var headingParagraph = new W.Paragraph(new OpenXmlElement[]
         {
             BuildAdmonitionParagraphProperties(border, background),
             new W.Run(new OpenXmlElement[]
@@ -289,44 +289,44 @@ public sealed partial class DocxRenderer
         // elements get the border, so a table or other non-paragraph child inside the admonition
         // stays unstyled. Any paragraph border a child set itself, such as a thematic break line,
         // is replaced.
-        foreach (var paragraph in body.ChildElements.Skip(firstChildIndex).OfType<DocumentFormat.OpenXml.Wordprocessing.Paragraph>().ToList())
+        foreach (var paragraph in body.ChildElements.Skip(firstChildIndex).OfType<W.Paragraph>().ToList())
         {
-            paragraph.ParagraphProperties ??= new DocumentFormat.OpenXml.Wordprocessing.ParagraphProperties();
-            paragraph.ParagraphProperties.ParagraphBorders = new DocumentFormat.OpenXml.Wordprocessing.ParagraphBorders(new OpenXmlElement[]
+            paragraph.ParagraphProperties ??= new W.ParagraphProperties();
+            paragraph.ParagraphProperties.ParagraphBorders = new W.ParagraphBorders(new OpenXmlElement[]
             {
-                new DocumentFormat.OpenXml.Wordprocessing.LeftBorder
+                new W.LeftBorder
                 {
-                    Val = DocumentFormat.OpenXml.Wordprocessing.BorderValues.Single,
+                    Val = W.BorderValues.Single,
                     Size = 24, // thick left border
                     Color = border
                 }
             });
-            paragraph.ParagraphProperties.Shading = new DocumentFormat.OpenXml.Wordprocessing.Shading
+            paragraph.ParagraphProperties.Shading = new W.Shading
             {
-                Val = DocumentFormat.OpenXml.Wordprocessing.ShadingPatternValues.Clear,
+                Val = W.ShadingPatternValues.Clear,
                 Color = "auto",
                 Fill = background
             };
         }
     }
 
-    private static DocumentFormat.OpenXml.Wordprocessing.ParagraphProperties BuildAdmonitionParagraphProperties(string borderColor, string backgroundColor) =>
+    private static W.ParagraphProperties BuildAdmonitionParagraphProperties(string borderColor, string backgroundColor) =>
         new()
         {
-            ParagraphBorders = new DocumentFormat.OpenXml.Wordprocessing.ParagraphBorders(new OpenXmlElement[]
+            ParagraphBorders = new W.ParagraphBorders(new OpenXmlElement[]
             {
-                new DocumentFormat.OpenXml.Wordprocessing.LeftBorder
+                new W.LeftBorder
                 {
-                    Val = DocumentFormat.OpenXml.Wordprocessing.BorderValues.Single,
+                    Val = W.BorderValues.Single,
                     Size = 24, // thick left border
                     Color = borderColor
                 }
             }),
 
             // Background paragraph shading.
-            Shading = new DocumentFormat.OpenXml.Wordprocessing.Shading
+            Shading = new W.Shading
             {
-                Val = DocumentFormat.OpenXml.Wordprocessing.ShadingPatternValues.Clear,
+                Val = W.ShadingPatternValues.Clear,
                 Color = "auto",
                 Fill = backgroundColor
             }
@@ -334,9 +334,9 @@ public sealed partial class DocxRenderer
 
     // A paragraph consisting of nothing but one image gets its own image paragraph
     // instead of a text paragraph.
-    private static Markdig.Syntax.Inlines.LinkInline? TryGetSoleImage(Markdig.Syntax.Inlines.ContainerInline inline)
+    private static LinkInline? TryGetSoleImage(ContainerInline inline)
     {
-        Markdig.Syntax.Inlines.Inline? only = null;
+        Inline? only = null;
         foreach (var child in inline)
         {
             if (only != null) return null; // more than one inline child
@@ -344,20 +344,20 @@ public sealed partial class DocxRenderer
         }
         // An empty inline container leaves only as null, so it returns null and is rendered as an
         // ordinary paragraph.
-        return only is Markdig.Syntax.Inlines.LinkInline { IsImage: true } img ? img : null;
+        return only is LinkInline { IsImage: true } img ? img : null;
     }
 
-    private DocumentFormat.OpenXml.Wordprocessing.Paragraph BuildImageParagraph(Markdig.Syntax.Inlines.LinkInline image, bool centered)
+    private W.Paragraph BuildImageParagraph(LinkInline image, bool centered)
     {
         if (!TryLoadAndSizeImage(image, out var bytes, out var resolvedPath, out var widthEmu, out var heightEmu))
         {
             // Fall back to the alt-text override, else the image URL, as plain text.
             var altOverride = ImageSizeAnnotator.TryExtractSize(image.Title).Title;
-            return new DocumentFormat.OpenXml.Wordprocessing.Paragraph(new OpenXmlElement[]
+            return new W.Paragraph(new OpenXmlElement[]
             {
                 new W.Run(new OpenXmlElement[]
                 {
-                    new DocumentFormat.OpenXml.Wordprocessing.Text(altOverride ?? image.Url ?? "")
+                    new W.Text(altOverride ?? image.Url ?? "")
                 })
             });
         }
@@ -369,14 +369,14 @@ public sealed partial class DocxRenderer
         // Every drawing in the package takes the next id, because DocProperties ids must be unique
         // across the whole document.
         var drawingId = _nextDrawingId++;
-        var fileName = System.IO.Path.GetFileName(resolvedPath);
+        var fileName = Path.GetFileName(resolvedPath);
 
-        var paragraph = new DocumentFormat.OpenXml.Wordprocessing.Paragraph();
+        var paragraph = new W.Paragraph();
         if (centered)
         {
-            paragraph.ParagraphProperties = new DocumentFormat.OpenXml.Wordprocessing.ParagraphProperties(new OpenXmlElement[]
+            paragraph.ParagraphProperties = new W.ParagraphProperties(new OpenXmlElement[]
             {
-                new DocumentFormat.OpenXml.Wordprocessing.Justification { Val = DocumentFormat.OpenXml.Wordprocessing.JustificationValues.Center }
+                new W.Justification { Val = W.JustificationValues.Center }
             });
         }
 
@@ -392,7 +392,7 @@ public sealed partial class DocxRenderer
     /// concrete DOCX width/height in EMU. Shared by BuildImageParagraph (a standalone
     /// image block) and BuildInlineImageRun (an image inside prose).
     /// </summary>
-    private bool TryLoadAndSizeImage(Markdig.Syntax.Inlines.LinkInline image, out byte[] bytes, out string resolvedPath, out long widthEmu, out long heightEmu)
+    private bool TryLoadAndSizeImage(LinkInline image, out byte[] bytes, out string resolvedPath, out long widthEmu, out long heightEmu)
     {
         bytes = Array.Empty<byte>();
         resolvedPath = "";
@@ -470,7 +470,7 @@ public sealed partial class DocxRenderer
     /// sized like a standalone image, and falls back to plain text when the image
     /// can't be loaded.
     /// </summary>
-    private DocumentFormat.OpenXml.Wordprocessing.Run BuildInlineImageRun(Markdig.Syntax.Inlines.LinkInline image, bool bold, bool italic, bool code)
+    private W.Run BuildInlineImageRun(LinkInline image, bool bold, bool italic, bool code)
     {
         if (!TryLoadAndSizeImage(image, out var bytes, out var resolvedPath, out var widthEmu, out var heightEmu))
         {
@@ -485,9 +485,9 @@ public sealed partial class DocxRenderer
         var relationshipId = AddImagePart(bytes, partType);
 
         var drawingId = _nextDrawingId++;
-        var fileName = System.IO.Path.GetFileName(resolvedPath);
+        var fileName = Path.GetFileName(resolvedPath);
 
-        return new DocumentFormat.OpenXml.Wordprocessing.Run(new OpenXmlElement[]
+        return new W.Run(new OpenXmlElement[]
         {
             BuildImageDrawing(relationshipId, fileName, widthEmu, heightEmu, drawingId)
         });
@@ -497,16 +497,16 @@ public sealed partial class DocxRenderer
     /// Renders an inline math span as a small picture run inside the surrounding text's
     /// own paragraph, unlike display math (BuildMathParagraph), which gets its own paragraph.
     /// </summary>
-    private DocumentFormat.OpenXml.Wordprocessing.Run BuildInlineMathRun(MathInline math)
+    private W.Run BuildInlineMathRun(MathInline math)
     {
         var png = _mathRenderer!.TryRender(math.Content, InlineMathFontSize);
         // A formula that cannot be rendered stays inline as italic source text. It does not become
         // a placeholder paragraph, which would split the surrounding sentence.
         if (png is null)
-            return new DocumentFormat.OpenXml.Wordprocessing.Run(new OpenXmlElement[]
+            return new W.Run(new OpenXmlElement[]
             {
-                new W.RunProperties(new OpenXmlElement[] { new DocumentFormat.OpenXml.Wordprocessing.Italic() }),
-                new DocumentFormat.OpenXml.Wordprocessing.Text("[invalid LaTeX: " + math.Content + "]")
+                new W.RunProperties(new OpenXmlElement[] { new W.Italic() }),
+                new W.Text("[invalid LaTeX: " + math.Content + "]")
             });
 
         var (inlineWidth, inlineHeight) = GetImagePixelSize(png);
@@ -516,32 +516,32 @@ public sealed partial class DocxRenderer
         long widthEmu = (long)(inlineWidth / 3.0 * EmuPerPixel);
         long heightEmu = (long)(inlineHeight / 3.0 * EmuPerPixel);
 
-        var relId = AddImagePart(png, DocumentFormat.OpenXml.Packaging.ImagePartType.Png);
+        var relId = AddImagePart(png, ImagePartType.Png);
         var drawingId = _nextDrawingId++;
-        return new DocumentFormat.OpenXml.Wordprocessing.Run(new OpenXmlElement[]
+        return new W.Run(new OpenXmlElement[]
         {
             BuildImageDrawing(relId, "formula.png", widthEmu, heightEmu, drawingId)
         });
     }
 
-    private DocumentFormat.OpenXml.Wordprocessing.Paragraph BuildGeneratedImageParagraph(byte[] png, string name, long widthEmu, long heightEmu, bool withFigureBackground = true)
+    private W.Paragraph BuildGeneratedImageParagraph(byte[] png, string name, long widthEmu, long heightEmu, bool withFigureBackground = true)
     {
         // Generated images are always embedded as PNG, whatever name is passed in.
-        var relId = AddImagePart(png, DocumentFormat.OpenXml.Packaging.ImagePartType.Png);
+        var relId = AddImagePart(png, ImagePartType.Png);
         var drawingId = _nextDrawingId++;
 
-        var paragraph = new DocumentFormat.OpenXml.Wordprocessing.Paragraph(new OpenXmlElement[]
+        var paragraph = new W.Paragraph(new OpenXmlElement[]
         {
-            new DocumentFormat.OpenXml.Wordprocessing.ParagraphProperties
+            new W.ParagraphProperties
             {
-                Justification = new DocumentFormat.OpenXml.Wordprocessing.Justification { Val = DocumentFormat.OpenXml.Wordprocessing.JustificationValues.Center },
+                Justification = new W.Justification { Val = W.JustificationValues.Center },
 
                 // Figure background behind generated diagrams and charts; display
                 // math is placed without it.
                 Shading = withFigureBackground
-                    ? new DocumentFormat.OpenXml.Wordprocessing.Shading
+                    ? new W.Shading
                     {
-                        Val = DocumentFormat.OpenXml.Wordprocessing.ShadingPatternValues.Clear,
+                        Val = W.ShadingPatternValues.Clear,
                         Color = "auto",
                         Fill = HexColor(_style!.Colors.FigureBackground)
                     }
@@ -555,21 +555,21 @@ public sealed partial class DocxRenderer
         return paragraph;
     }
 
-    private static DocumentFormat.OpenXml.Packaging.PartTypeInfo DetermineImagePartType(string resolvedPath) =>
-        System.IO.Path.GetExtension(resolvedPath).ToLowerInvariant() switch
+    private static PartTypeInfo DetermineImagePartType(string resolvedPath) =>
+        Path.GetExtension(resolvedPath).ToLowerInvariant() switch
         {
-            ".jpg" or ".jpeg" => DocumentFormat.OpenXml.Packaging.ImagePartType.Jpeg,
-            ".gif" => DocumentFormat.OpenXml.Packaging.ImagePartType.Gif,
-            ".bmp" => DocumentFormat.OpenXml.Packaging.ImagePartType.Bmp,
-            ".tif" or ".tiff" => DocumentFormat.OpenXml.Packaging.ImagePartType.Tiff,
-            _ => DocumentFormat.OpenXml.Packaging.ImagePartType.Png
+            ".jpg" or ".jpeg" => ImagePartType.Jpeg,
+            ".gif" => ImagePartType.Gif,
+            ".bmp" => ImagePartType.Bmp,
+            ".tif" or ".tiff" => ImagePartType.Tiff,
+            _ => ImagePartType.Png
         };
 
     /// <summary>
     /// Adds an image part to the document, feeds it the given bytes, and returns its
     /// relationship id. Shared by loaded image files and rendered PNGs.
     /// </summary>
-    private string AddImagePart(byte[] imageBytes, DocumentFormat.OpenXml.Packaging.PartTypeInfo partType)
+    private string AddImagePart(byte[] imageBytes, PartTypeInfo partType)
     {
         // Each call adds a new image part, so the same file referenced twice is stored twice.
         var imagePart = _mainPart!.AddImagePart(partType);
@@ -578,7 +578,7 @@ public sealed partial class DocxRenderer
         return _mainPart.GetIdOfPart(imagePart);
     }
 
-    private static DocumentFormat.OpenXml.Wordprocessing.Drawing BuildImageDrawing(string relationshipId, string name, long widthEmu, long heightEmu, uint drawingId) =>
+    private static W.Drawing BuildImageDrawing(string relationshipId, string name, long widthEmu, long heightEmu, uint drawingId) =>
         new(new OpenXmlElement[]
         {
             new DW.Inline(new OpenXmlElement[]
@@ -666,7 +666,7 @@ public sealed partial class DocxRenderer
         return (frame.PixelWidth, frame.PixelHeight);
     }
 
-    private DocumentFormat.OpenXml.Wordprocessing.Paragraph BuildMathParagraph(MathBlock math)
+    private W.Paragraph BuildMathParagraph(MathBlock math)
     {
         var png = _mathRenderer!.TryRender(math.Content, BlockMathFontSize);
         if (png is null)
@@ -698,7 +698,7 @@ public sealed partial class DocxRenderer
     /// Embeds the diagram the preview already rendered for this mermaid source; when
     /// none is cached yet, a placeholder asks to open the preview first.
     /// </summary>
-    private DocumentFormat.OpenXml.Wordprocessing.Paragraph BuildMermaidParagraph(FencedCodeBlock fenced)
+    private W.Paragraph BuildMermaidParagraph(FencedCodeBlock fenced)
     {
         // The theme is applied before the cache lookup, so the key matches what the preview
         // rendered for this document style. Without it, a diagram rendered under another theme
@@ -739,7 +739,7 @@ public sealed partial class DocxRenderer
         return BuildGeneratedImageParagraph(png, "diagram.png", widthEmu, heightEmu, withFigureBackground: true);
     }
 
-    private DocumentFormat.OpenXml.Wordprocessing.Paragraph BuildChartParagraph(FencedCodeBlock fenced)
+    private W.Paragraph BuildChartParagraph(FencedCodeBlock fenced)
     {
         var spec = ChartSpecParser.Parse(fenced.Lines.ToString());
         if (spec is null)
@@ -755,7 +755,7 @@ public sealed partial class DocxRenderer
 
         // Chart data is decoded as UTF-8 and split with the same delimiter as CSV tables.
         var rows = CsvParser.Parse(System.Text.Encoding.UTF8.GetString(bytes), _csvDelimiter);
-        var png = FenbeTra.App.Rendering.ChartBitmapRenderer.TryRender(spec, rows);
+        var png = ChartBitmapRenderer.TryRender(spec, rows);
         if (png is null)
         {
             return BuildPlaceholderParagraph($"[chart: could not plot columns '{spec.XColumn}'/'{string.Join("', '", spec.YColumns)}' from {spec.DataPath}]");
@@ -794,7 +794,7 @@ public sealed partial class DocxRenderer
         // The widest row sets the column count. Shorter rows are padded with empty cells, so every
         // row has the same number of cells as the grid.
         int columnCount = rows.Max(r => r.Count);
-        var table = new DocumentFormat.OpenXml.Wordprocessing.Table();
+        var table = new W.Table();
         table.AppendChild(BuildTableBorders());
         table.AppendChild(BuildTableGrid(columnCount));
 
@@ -802,13 +802,13 @@ public sealed partial class DocxRenderer
         bool first = true;
         foreach (var cells in rows)
         {
-            var row = new DocumentFormat.OpenXml.Wordprocessing.TableRow();
+            var row = new W.TableRow();
             for (int i = 0; i < columnCount; i++)
             {
                 var cellText = i < cells.Count ? cells[i] : string.Empty;
-                var paragraph = new DocumentFormat.OpenXml.Wordprocessing.Paragraph(new OpenXmlElement[] { BuildCellParagraphProperties() });
+                var paragraph = new W.Paragraph(new OpenXmlElement[] { BuildCellParagraphProperties() });
                 paragraph.AppendChild(BuildRun(cellText, bold: first, italic: false, code: false));
-                var tableCell = new DocumentFormat.OpenXml.Wordprocessing.TableCell(new OpenXmlElement[] { paragraph });
+                var tableCell = new W.TableCell(new OpenXmlElement[] { paragraph });
                 if (first)
                     tableCell.TableCellProperties = BuildHeaderCellShading();
                 row.AppendChild(tableCell);
@@ -819,12 +819,12 @@ public sealed partial class DocxRenderer
         return table;
     }
 
-    private DocumentFormat.OpenXml.Wordprocessing.Paragraph BuildHeadingParagraph(HeadingBlock heading)
+    private W.Paragraph BuildHeadingParagraph(HeadingBlock heading)
     {
         // Markdown heading levels are clamped into the Heading1–Heading6 style ids.
         var styleId = "Heading" + Math.Clamp(heading.Level, 1, 6);
-        var paragraph = new DocumentFormat.OpenXml.Wordprocessing.Paragraph(
-            new OpenXmlElement[] { new DocumentFormat.OpenXml.Wordprocessing.ParagraphProperties(new OpenXmlElement[] { new DocumentFormat.OpenXml.Wordprocessing.ParagraphStyleId { Val = styleId } }) });
+        var paragraph = new W.Paragraph(
+            new OpenXmlElement[] { new W.ParagraphProperties(new OpenXmlElement[] { new W.ParagraphStyleId { Val = styleId } }) });
 
         foreach (var run in BuildPlainRuns(heading.Inline!, bold: true, italic: false, code: false))
         {
@@ -841,14 +841,14 @@ public sealed partial class DocxRenderer
         return paragraph;
     }
 
-    private DocumentFormat.OpenXml.Wordprocessing.Paragraph BuildParagraph(ContainerInline inline, int indentLevel)
+    private W.Paragraph BuildParagraph(ContainerInline inline, int indentLevel)
     {
-        var paragraph = new DocumentFormat.OpenXml.Wordprocessing.Paragraph();
+        var paragraph = new W.Paragraph();
         if (indentLevel > 0)
         {
-            paragraph.ParagraphProperties = new DocumentFormat.OpenXml.Wordprocessing.ParagraphProperties(new OpenXmlElement[]
+            paragraph.ParagraphProperties = new W.ParagraphProperties(new OpenXmlElement[]
             {
-                new DocumentFormat.OpenXml.Wordprocessing.Indentation { Left = (360 * indentLevel).ToString() }
+                new W.Indentation { Left = (360 * indentLevel).ToString() }
             });
         }
         foreach (var run in BuildRuns(inline, bold: false, italic: false, code: false))
@@ -856,15 +856,15 @@ public sealed partial class DocxRenderer
         return paragraph;
     }
 
-    private DocumentFormat.OpenXml.Wordprocessing.Paragraph BuildCodeParagraph(CodeBlock code)
+    private W.Paragraph BuildCodeParagraph(CodeBlock code)
     {
-        var paragraph = new DocumentFormat.OpenXml.Wordprocessing.Paragraph
+        var paragraph = new W.Paragraph
         {
-            ParagraphProperties = new DocumentFormat.OpenXml.Wordprocessing.ParagraphProperties(new OpenXmlElement[]
+            ParagraphProperties = new W.ParagraphProperties(new OpenXmlElement[]
             {
-                new DocumentFormat.OpenXml.Wordprocessing.Shading
+                new W.Shading
                 {
-                    Val = DocumentFormat.OpenXml.Wordprocessing.ShadingPatternValues.Clear,
+                    Val = W.ShadingPatternValues.Clear,
                     Color = "auto",
                     Fill = HexColor(_style!.Colors.CodeBackground)
                 }
@@ -879,17 +879,17 @@ public sealed partial class DocxRenderer
         {
             if (i > 0)
             {
-                paragraph.AppendChild(new W.Run(new OpenXmlElement[] { new DocumentFormat.OpenXml.Wordprocessing.Break() }));
+                paragraph.AppendChild(new W.Run(new OpenXmlElement[] { new W.Break() }));
             }
-            paragraph.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.Run(new OpenXmlElement[]
+            paragraph.AppendChild(new W.Run(new OpenXmlElement[]
             {
-                new DocumentFormat.OpenXml.Wordprocessing.RunProperties(new OpenXmlElement[]
+                new W.RunProperties(new OpenXmlElement[]
                 {
                     new W.RunFonts { Ascii = codeFont, HighAnsi = codeFont },
                     new W.Color { Val = codeColor },
                     new W.FontSize { Val = "20" } // 10pt
                 }),
-                new DocumentFormat.OpenXml.Wordprocessing.Text(lines[i]) { Space = DocumentFormat.OpenXml.SpaceProcessingModeValues.Preserve }
+                new W.Text(lines[i]) { Space = SpaceProcessingModeValues.Preserve }
             }));
         }
         return paragraph;
@@ -918,14 +918,14 @@ public sealed partial class DocxRenderer
         }));
     }
 
-    private static DocumentFormat.OpenXml.Wordprocessing.Paragraph BuildPlaceholderParagraph(string text)
+    private static W.Paragraph BuildPlaceholderParagraph(string text)
     {
-        return new DocumentFormat.OpenXml.Wordprocessing.Paragraph(new OpenXmlElement[]
+        return new W.Paragraph(new OpenXmlElement[]
         {
             new W.Run(new OpenXmlElement[]
             {
-                new W.RunProperties(new OpenXmlElement[] { new DocumentFormat.OpenXml.Wordprocessing.Italic() }),
-                new DocumentFormat.OpenXml.Wordprocessing.Text(text)
+                new W.RunProperties(new OpenXmlElement[] { new W.Italic() }),
+                new W.Text(text)
             })
         });
     }
@@ -950,7 +950,7 @@ public sealed partial class DocxRenderer
                 if (block is ParagraphBlock para && firstParagraph)
                 {
                     var runs = BuildRuns(para.Inline!, bold: false, italic: false, code: false);
-                    var paragraph = new DocumentFormat.OpenXml.Wordprocessing.Paragraph(new OpenXmlElement[]
+                    var paragraph = new W.Paragraph(new OpenXmlElement[]
                     {
                         new W.ParagraphProperties(new OpenXmlElement[]
                         {
@@ -984,31 +984,31 @@ public sealed partial class DocxRenderer
         if (_numberingPart is not null)
             return;
         _numberingPart = _mainPart!.AddNewPart<NumberingDefinitionsPart>();
-        _numberingPart.Numbering = new DocumentFormat.OpenXml.Wordprocessing.Numbering(new OpenXmlElement[]
+        _numberingPart.Numbering = new W.Numbering(new OpenXmlElement[]
         {
             BuildAbstractNum(BulletAbstractNumId, ordered: false),
             BuildAbstractNum(NumberedAbstractNumId, ordered: true)
         });
     }
 
-    private static DocumentFormat.OpenXml.Wordprocessing.AbstractNum BuildAbstractNum(int abstractNumId, bool ordered)
+    private static W.AbstractNum BuildAbstractNum(int abstractNumId, bool ordered)
     {
-        var abstractNum = new DocumentFormat.OpenXml.Wordprocessing.AbstractNum { AbstractNumberId = abstractNumId };
+        var abstractNum = new W.AbstractNum { AbstractNumberId = abstractNumId };
         // Levels 0–8 are defined to match the clamp in RenderList.
         for (int level = 0; level <= 8; level++)
         {
-            var lvl = new DocumentFormat.OpenXml.Wordprocessing.Level(new OpenXmlElement[]
+            var lvl = new W.Level(new OpenXmlElement[]
             {
-                new DocumentFormat.OpenXml.Wordprocessing.StartNumberingValue { Val = 1 },
-                new DocumentFormat.OpenXml.Wordprocessing.NumberingFormat
+                new W.StartNumberingValue { Val = 1 },
+                new W.NumberingFormat
                 {
-                    Val = ordered ? DocumentFormat.OpenXml.Wordprocessing.NumberFormatValues.Decimal : DocumentFormat.OpenXml.Wordprocessing.NumberFormatValues.Bullet
+                    Val = ordered ? W.NumberFormatValues.Decimal : W.NumberFormatValues.Bullet
                 },
-                new DocumentFormat.OpenXml.Wordprocessing.LevelText { Val = ordered ? $"%{level + 1}." : "•" },
-                new DocumentFormat.OpenXml.Wordprocessing.LevelJustification { Val = DocumentFormat.OpenXml.Wordprocessing.LevelJustificationValues.Left },
-                new DocumentFormat.OpenXml.Wordprocessing.PreviousParagraphProperties(new OpenXmlElement[]
+                new W.LevelText { Val = ordered ? $"%{level + 1}." : "•" },
+                new W.LevelJustification { Val = W.LevelJustificationValues.Left },
+                new W.PreviousParagraphProperties(new OpenXmlElement[]
                 {
-                    new DocumentFormat.OpenXml.Wordprocessing.Indentation { Left = ((level + 1) * 360).ToString(), Hanging = "360" }
+                    new W.Indentation { Left = ((level + 1) * 360).ToString(), Hanging = "360" }
                 })
             })
             {
@@ -1029,9 +1029,9 @@ public sealed partial class DocxRenderer
         var numbering = _numberingPart!.Numbering;
         numbering.Append(new OpenXmlElement[]
         {
-            new DocumentFormat.OpenXml.Wordprocessing.NumberingInstance(new OpenXmlElement[]
+            new W.NumberingInstance(new OpenXmlElement[]
             {
-                new DocumentFormat.OpenXml.Wordprocessing.AbstractNumId { Val = ordered ? NumberedAbstractNumId : BulletAbstractNumId }
+                new W.AbstractNumId { Val = ordered ? NumberedAbstractNumId : BulletAbstractNumId }
             })
             {
                 NumberID = numId
@@ -1040,9 +1040,9 @@ public sealed partial class DocxRenderer
         return numId;
     }
 
-    private DocumentFormat.OpenXml.Wordprocessing.Table BuildTable(Markdig.Extensions.Tables.Table table)
+    private W.Table BuildTable(Markdig.Extensions.Tables.Table table)
     {
-        var docTable = new DocumentFormat.OpenXml.Wordprocessing.Table();
+        var docTable = new W.Table();
         docTable.AppendChild(BuildTableBorders());
 
         // Grid columns split the fixed text width evenly (see BuildTableGrid).
@@ -1060,13 +1060,13 @@ public sealed partial class DocxRenderer
             // The first row is always styled as a header, even when Markdig does not flag it as
             // one.
             var isHeader = first || row.IsHeader;
-            var docRow = new DocumentFormat.OpenXml.Wordprocessing.TableRow();
+            var docRow = new W.TableRow();
 
             foreach (var cellBlock in row)
             {
                 if (cellBlock is not Markdig.Extensions.Tables.TableCell cell)
                     continue;
-                var docCell = new DocumentFormat.OpenXml.Wordprocessing.TableCell();
+                var docCell = new W.TableCell();
                 if (isHeader)
                     docCell.TableCellProperties = BuildHeaderCellShading();
 
@@ -1075,7 +1075,7 @@ public sealed partial class DocxRenderer
                 {
                     if (cellChild is ParagraphBlock para)
                     {
-                        var paragraph = new DocumentFormat.OpenXml.Wordprocessing.Paragraph(new OpenXmlElement[] { BuildCellParagraphProperties() });
+                        var paragraph = new W.Paragraph(new OpenXmlElement[] { BuildCellParagraphProperties() });
                         foreach (var run in BuildRuns(para.Inline!, bold: isHeader, italic: false, code: false))
                             paragraph.AppendChild(run);
                         docCell.AppendChild(paragraph);
@@ -1083,7 +1083,7 @@ public sealed partial class DocxRenderer
                     }
                 }
                 if (!hasContent) // ensure every TableCell has at least one paragraph (schema requirement)
-                    docCell.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.Paragraph(new OpenXmlElement[] { BuildCellParagraphProperties() }));
+                    docCell.AppendChild(new W.Paragraph(new OpenXmlElement[] { BuildCellParagraphProperties() }));
                 docRow.AppendChild(docCell);
             }
             docTable.AppendChild(docRow);
@@ -1093,57 +1093,57 @@ public sealed partial class DocxRenderer
     }
 
     // No spacing above or below table cell content.
-    private static DocumentFormat.OpenXml.Wordprocessing.ParagraphProperties BuildCellParagraphProperties() =>
+    private static W.ParagraphProperties BuildCellParagraphProperties() =>
         new(new OpenXmlElement[]
         {
-            new DocumentFormat.OpenXml.Wordprocessing.SpacingBetweenLines { Before = "0", After = "0" }
+            new W.SpacingBetweenLines { Before = "0", After = "0" }
         });
 
-    private DocumentFormat.OpenXml.Wordprocessing.TableCellProperties BuildHeaderCellShading() =>
+    private W.TableCellProperties BuildHeaderCellShading() =>
         new(new OpenXmlElement[]
         {
-            new DocumentFormat.OpenXml.Wordprocessing.Shading
+            new W.Shading
             {
-                Val = DocumentFormat.OpenXml.Wordprocessing.ShadingPatternValues.Clear,
+                Val = W.ShadingPatternValues.Clear,
                 Color = "auto",
                 Fill = HexColor(_style!.Colors.TableHeaderBackground)
             }
         });
 
-    private DocumentFormat.OpenXml.Wordprocessing.TableProperties BuildTableBorders()
+    private W.TableProperties BuildTableBorders()
     {
         var borderColor = HexColor(_style!.Colors.TableBorder);
-        return new DocumentFormat.OpenXml.Wordprocessing.TableProperties(new OpenXmlElement[]
+        return new W.TableProperties(new OpenXmlElement[]
         {
-            new DocumentFormat.OpenXml.Wordprocessing.TableWidth { Width = "5000", Type = DocumentFormat.OpenXml.Wordprocessing.TableWidthUnitValues.Pct },
-            new DocumentFormat.OpenXml.Wordprocessing.TableBorders(new OpenXmlElement[]
+            new W.TableWidth { Width = "5000", Type = W.TableWidthUnitValues.Pct },
+            new W.TableBorders(new OpenXmlElement[]
             {
-                new DocumentFormat.OpenXml.Wordprocessing.TopBorder { Val = DocumentFormat.OpenXml.Wordprocessing.BorderValues.Single, Size = 4, Color = borderColor },
-                new DocumentFormat.OpenXml.Wordprocessing.LeftBorder { Val = DocumentFormat.OpenXml.Wordprocessing.BorderValues.Single, Size = 4, Color = borderColor },
-                new DocumentFormat.OpenXml.Wordprocessing.BottomBorder { Val = DocumentFormat.OpenXml.Wordprocessing.BorderValues.Single, Size = 4, Color = borderColor },
-                new DocumentFormat.OpenXml.Wordprocessing.RightBorder { Val = DocumentFormat.OpenXml.Wordprocessing.BorderValues.Single, Size = 4, Color = borderColor },
-                new DocumentFormat.OpenXml.Wordprocessing.InsideHorizontalBorder { Val = DocumentFormat.OpenXml.Wordprocessing.BorderValues.Single, Size = 4, Color = borderColor },
-                new DocumentFormat.OpenXml.Wordprocessing.InsideVerticalBorder { Val = DocumentFormat.OpenXml.Wordprocessing.BorderValues.Single, Size = 4, Color = borderColor }
+                new W.TopBorder { Val = W.BorderValues.Single, Size = 4, Color = borderColor },
+                new W.LeftBorder { Val = W.BorderValues.Single, Size = 4, Color = borderColor },
+                new W.BottomBorder { Val = W.BorderValues.Single, Size = 4, Color = borderColor },
+                new W.RightBorder { Val = W.BorderValues.Single, Size = 4, Color = borderColor },
+                new W.InsideHorizontalBorder { Val = W.BorderValues.Single, Size = 4, Color = borderColor },
+                new W.InsideVerticalBorder { Val = W.BorderValues.Single, Size = 4, Color = borderColor }
             }),
-            new DocumentFormat.OpenXml.Wordprocessing.TableLayout { Type = DocumentFormat.OpenXml.Wordprocessing.TableLayoutValues.Fixed },
-            new DocumentFormat.OpenXml.Wordprocessing.TableCellMarginDefault(new OpenXmlElement[]
+            new W.TableLayout { Type = W.TableLayoutValues.Fixed },
+            new W.TableCellMarginDefault(new OpenXmlElement[]
             {
-                new DocumentFormat.OpenXml.Wordprocessing.TopMargin { Width = "0", Type = DocumentFormat.OpenXml.Wordprocessing.TableWidthUnitValues.Dxa },
-                new DocumentFormat.OpenXml.Wordprocessing.LeftMargin { Width = "108", Type = DocumentFormat.OpenXml.Wordprocessing.TableWidthUnitValues.Dxa },
-                new DocumentFormat.OpenXml.Wordprocessing.BottomMargin { Width = "0", Type = DocumentFormat.OpenXml.Wordprocessing.TableWidthUnitValues.Dxa },
-                new DocumentFormat.OpenXml.Wordprocessing.RightMargin { Width = "108", Type = DocumentFormat.OpenXml.Wordprocessing.TableWidthUnitValues.Dxa }
+                new W.TopMargin { Width = "0", Type = W.TableWidthUnitValues.Dxa },
+                new W.LeftMargin { Width = "108", Type = W.TableWidthUnitValues.Dxa },
+                new W.BottomMargin { Width = "0", Type = W.TableWidthUnitValues.Dxa },
+                new W.RightMargin { Width = "108", Type = W.TableWidthUnitValues.Dxa }
             })
         });
     }
 
-    private static DocumentFormat.OpenXml.Wordprocessing.TableGrid BuildTableGrid(int columnCount)
+    private static W.TableGrid BuildTableGrid(int columnCount)
     {
         // The 9350 twips are split evenly and the remainder is dropped. For example, 3 columns get
         // 3116 twips each.
         int columnWidth = 9350 / Math.Max(1, columnCount);
-        var grid = new DocumentFormat.OpenXml.Wordprocessing.TableGrid();
+        var grid = new W.TableGrid();
         for (int i = 0; i < columnCount; i++)
-            grid.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.GridColumn { Width = columnWidth.ToString() });
+            grid.AppendChild(new W.GridColumn { Width = columnWidth.ToString() });
         return grid;
     }
 
@@ -1165,11 +1165,11 @@ public sealed partial class DocxRenderer
                     {
                         new W.RunStyle { Val = "FootnoteReference" },
                     }),
-                    new DocumentFormat.OpenXml.Wordprocessing.FootnoteReferenceMark()
+                    new W.FootnoteReferenceMark()
                 })
             };
 
-            var paragraph = new DocumentFormat.OpenXml.Wordprocessing.Paragraph(runs);
+            var paragraph = new W.Paragraph(runs);
             foreach (var block in footnote)
             {
                 // Only paragraph blocks in a footnote are kept, and they are all merged into one
@@ -1183,7 +1183,7 @@ public sealed partial class DocxRenderer
 
             // The id is the footnote's Order, the same value the reference run writes. The two
             // must match for Word to link a mark to its text.
-            _footnotesPart!.Footnotes.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.Footnote(new OpenXmlElement[] { paragraph }) { Id = footnote.Order });
+            _footnotesPart!.Footnotes.AppendChild(new W.Footnote(new OpenXmlElement[] { paragraph }) { Id = footnote.Order });
         }
     }
 
@@ -1195,41 +1195,41 @@ public sealed partial class DocxRenderer
 
         // Footnote ids -1 and 0 are the separator and continuation-separator entries;
         // real footnotes use their own order number.
-        _footnotesPart.Footnotes = new DocumentFormat.OpenXml.Wordprocessing.Footnotes(new OpenXmlElement[]
+        _footnotesPart.Footnotes = new W.Footnotes(new OpenXmlElement[]
         {
-            new DocumentFormat.OpenXml.Wordprocessing.Footnote(new OpenXmlElement[]
+            new W.Footnote(new OpenXmlElement[]
             {
                 new W.Paragraph(new OpenXmlElement[]
                 {
-                    new W.Run(new OpenXmlElement[] { new DocumentFormat.OpenXml.Wordprocessing.SeparatorMark() })
+                    new W.Run(new OpenXmlElement[] { new W.SeparatorMark() })
                 })
-            }) { Id = -1, Type = DocumentFormat.OpenXml.Wordprocessing.FootnoteEndnoteValues.Separator },
-            new DocumentFormat.OpenXml.Wordprocessing.Footnote(new OpenXmlElement[]
+            }) { Id = -1, Type = W.FootnoteEndnoteValues.Separator },
+            new W.Footnote(new OpenXmlElement[]
             {
                 new W.Paragraph(new OpenXmlElement[]
                 {
-                    new W.Run(new OpenXmlElement[] { new DocumentFormat.OpenXml.Wordprocessing.ContinuationSeparatorMark() })
+                    new W.Run(new OpenXmlElement[] { new W.ContinuationSeparatorMark() })
                 })
-            }) { Id = 0, Type = DocumentFormat.OpenXml.Wordprocessing.FootnoteEndnoteValues.ContinuationSeparator }
+            }) { Id = 0, Type = W.FootnoteEndnoteValues.ContinuationSeparator }
         });
     }
 
-    private DocumentFormat.OpenXml.Wordprocessing.Run BuildFootnoteReferenceRun(FootnoteLink link)
+    private W.Run BuildFootnoteReferenceRun(FootnoteLink link)
     {
         // The part is ensured here too, because a reference may be rendered before its definition
         // group, or with no definition at all.
         EnsureFootnotesPart();
-        return new DocumentFormat.OpenXml.Wordprocessing.Run(new OpenXmlElement[]
+        return new W.Run(new OpenXmlElement[]
         {
             new W.RunProperties(new OpenXmlElement[]
             {
-                new W.VerticalTextAlignment { Val = DocumentFormat.OpenXml.Wordprocessing.VerticalPositionValues.Superscript }
+                new W.VerticalTextAlignment { Val = W.VerticalPositionValues.Superscript }
             }),
-            new DocumentFormat.OpenXml.Wordprocessing.FootnoteReference { Id = link.Footnote!.Order }
+            new W.FootnoteReference { Id = link.Footnote!.Order }
         });
     }
 
-    private IEnumerable<DocumentFormat.OpenXml.Wordprocessing.Run> BuildRuns(ContainerInline inline, bool bold, bool italic, bool code)
+    private IEnumerable<W.Run> BuildRuns(ContainerInline inline, bool bold, bool italic, bool code)
     {
         if (inline is null)
             yield break;
@@ -1243,7 +1243,7 @@ public sealed partial class DocxRenderer
                     break;
 
                 case LineBreakInline:
-                    yield return new DocumentFormat.OpenXml.Wordprocessing.Run(new OpenXmlElement[] { new DocumentFormat.OpenXml.Wordprocessing.Break() });
+                    yield return new W.Run(new OpenXmlElement[] { new W.Break() });
                     break;
 
                 case CodeInline codeInline:
@@ -1269,7 +1269,7 @@ public sealed partial class DocxRenderer
                     yield return BuildCrossReferenceRun(crossReference);
                     break;
 
-                case Markdig.Syntax.Inlines.LinkInline { IsImage: false } link:
+                case LinkInline { IsImage: false } link:
                     // BuildRun always creates RunProperties, which is why WithColor can
                     // dereference them. The link URL is not written, only the literal text.
                     yield return WithColor(BuildRun(ExtractText(link), bold, italic, code), _style!.Colors.LinkText);
@@ -1279,7 +1279,7 @@ public sealed partial class DocxRenderer
                     yield return WithColor(BuildRun(autolink.Url, bold, italic, code), _style!.Colors.LinkText);
                     break;
 
-                case Markdig.Syntax.Inlines.LinkInline image:
+                case LinkInline image:
                     // Image links land here because the non-image case above catches every other
                     // LinkInline.
                     yield return BuildInlineImageRun(image, bold, italic, code);
@@ -1300,7 +1300,7 @@ public sealed partial class DocxRenderer
 
     // Like BuildRuns, but for headings: no footnotes, cross-references, images or math,
     // and links are written as plain text without the link colour.
-    private IEnumerable<DocumentFormat.OpenXml.Wordprocessing.Run> BuildPlainRuns(ContainerInline inline, bool bold, bool italic, bool code)
+    private IEnumerable<W.Run> BuildPlainRuns(ContainerInline inline, bool bold, bool italic, bool code)
     {
         if (inline is null)
             yield break;
@@ -1314,7 +1314,7 @@ public sealed partial class DocxRenderer
                     break;
 
                 case LineBreakInline:
-                    yield return new DocumentFormat.OpenXml.Wordprocessing.Run(new OpenXmlElement[] { new DocumentFormat.OpenXml.Wordprocessing.Break() });
+                    yield return new W.Run(new OpenXmlElement[] { new W.Break() });
                     break;
 
                 case CodeInline codeInline:
@@ -1328,7 +1328,7 @@ public sealed partial class DocxRenderer
                         yield return r;
                     break;
 
-                case Markdig.Syntax.Inlines.LinkInline { IsImage: false } link:
+                case LinkInline { IsImage: false } link:
                     // Other inline types, such as math or footnote links, are dropped from
                     // headings without any output.
                     yield return BuildRun(ExtractText(link), bold, italic, code);
@@ -1345,7 +1345,7 @@ public sealed partial class DocxRenderer
         }
     }
 
-    private DocumentFormat.OpenXml.Wordprocessing.Run BuildCrossReferenceRun(CrossReferenceInline xref)
+    private W.Run BuildCrossReferenceRun(CrossReferenceInline xref)
     {
         if (_crossReferences!.TryGetByLabel(xref.Label, out var entry))
         {
@@ -1358,7 +1358,7 @@ public sealed partial class DocxRenderer
         return BuildRun("[unresolved: " + xref.Label + "]", bold: false, italic: true, code: false);
     }
 
-    private static DocumentFormat.OpenXml.Wordprocessing.Run WithColor(DocumentFormat.OpenXml.Wordprocessing.Run run, string colorHex)
+    private static W.Run WithColor(W.Run run, string colorHex)
     {
         run.RunProperties!.Color = new W.Color { Val = HexColor(colorHex) };
         return run;
@@ -1383,7 +1383,7 @@ public sealed partial class DocxRenderer
     /// </summary>
     private static string HexColor(string hex) => hex.TrimStart('#');
 
-    private DocumentFormat.OpenXml.Wordprocessing.Run BuildRun(string text, bool bold, bool italic, bool code)
+    private W.Run BuildRun(string text, bool bold, bool italic, bool code)
     {
         var fontFamily = code ? _style!.Typography.CodeFontFamily : _style!.Typography.BodyFontFamily;
         // Code takes precedence over bold for colour. Bold non-code text uses the accent colour
@@ -1392,28 +1392,28 @@ public sealed partial class DocxRenderer
         // Inline code is always 10pt, whatever the body size is.
         var sizePt = code ? 10.0f : _style.Typography.BodyFontSizePt;
 
-        var props = new DocumentFormat.OpenXml.Wordprocessing.RunProperties(new OpenXmlElement[]
+        var props = new W.RunProperties(new OpenXmlElement[]
         {
             new W.RunFonts { Ascii = fontFamily, HighAnsi = fontFamily },
             new W.Color { Val = HexColor(color) },
             new W.FontSize { Val = ((int)Math.Round(sizePt * 2)).ToString(System.Globalization.CultureInfo.InvariantCulture) } // docx FontSize is in half-points
         });
         if (bold)
-            props.Bold = new DocumentFormat.OpenXml.Wordprocessing.Bold();
+            props.Bold = new W.Bold();
         if (italic)
-            props.Italic = new DocumentFormat.OpenXml.Wordprocessing.Italic();
+            props.Italic = new W.Italic();
         if (code)
-            props.Shading = new DocumentFormat.OpenXml.Wordprocessing.Shading
+            props.Shading = new W.Shading
             {
-                Val = DocumentFormat.OpenXml.Wordprocessing.ShadingPatternValues.Clear,
+                Val = W.ShadingPatternValues.Clear,
                 Color = "auto",
                 Fill = HexColor(_style.Colors.CodeBackground)
             };
 
-        return new DocumentFormat.OpenXml.Wordprocessing.Run(new OpenXmlElement[]
+        return new W.Run(new OpenXmlElement[]
         {
             props,
-            new DocumentFormat.OpenXml.Wordprocessing.Text(text) { Space = DocumentFormat.OpenXml.SpaceProcessingModeValues.Preserve }
+            new W.Text(text) { Space = SpaceProcessingModeValues.Preserve }
         });
     }
 }

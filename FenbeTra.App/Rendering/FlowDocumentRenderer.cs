@@ -437,7 +437,7 @@ public sealed class FlowDocumentRenderer
     {
         var block = new Paragraph
         {
-            Foreground = System.Windows.Media.Brushes.Red,
+            Foreground = Brushes.Red,
         };
         block.Inlines.Add(new Run("Preview unavailable - this Markdown could not be parsed.")
         {
@@ -460,8 +460,8 @@ public sealed class FlowDocumentRenderer
             FontFamily = new FontFamily("Segoe UI"),
             FontSize = 14,
             PagePadding = new Thickness(16),
-            Background = System.Windows.Media.Brushes.White,
-            Foreground = System.Windows.Media.Brushes.Black,
+            Background = Brushes.White,
+            Foreground = Brushes.Black,
             Blocks = { block },
         };
     }
@@ -941,7 +941,7 @@ public sealed class FlowDocumentRenderer
         {
             return new Paragraph(new Run("[invalid LaTeX: " + math.Content + "]"))
             {
-                Foreground = System.Windows.Media.Brushes.Red,
+                Foreground = Brushes.Red,
             };
         }
 
@@ -972,7 +972,7 @@ public sealed class FlowDocumentRenderer
             var content = new Image
             {
                 Source = bitmap,
-                Stretch = System.Windows.Media.Stretch.Uniform,
+                Stretch = Stretch.Uniform,
                 HorizontalAlignment = HorizontalAlignment.Center,
             };
 
@@ -1010,7 +1010,7 @@ public sealed class FlowDocumentRenderer
         {
             return new Paragraph(new Run("[error in mermaid diagram: " + error + "]"))
             {
-                Foreground = System.Windows.Media.Brushes.Red,
+                Foreground = Brushes.Red,
             };
         }
 
@@ -1021,7 +1021,7 @@ public sealed class FlowDocumentRenderer
         var statusText = string.IsNullOrEmpty(_mermaidRenderer.Status) ? "waiting to render…" : _mermaidRenderer.Status;
         var placeholder = new Paragraph(new Run("Rendering diagram… (" + statusText + ")"))
         {
-            Foreground = System.Windows.Media.Brushes.Gray,
+            Foreground = Brushes.Gray,
             FontStyle = FontStyles.Italic,
         };
 
@@ -1036,7 +1036,7 @@ public sealed class FlowDocumentRenderer
         {
             return new Paragraph(new Run("[csv: no file path given]"))
             {
-                Foreground = System.Windows.Media.Brushes.Red,
+                Foreground = Brushes.Red,
             };
         }
 
@@ -1045,7 +1045,7 @@ public sealed class FlowDocumentRenderer
         {
             return new Paragraph(new Run("[csv file not found: " + path + "]"))
             {
-                Foreground = System.Windows.Media.Brushes.Red,
+                Foreground = Brushes.Red,
             };
         }
 
@@ -1059,7 +1059,7 @@ public sealed class FlowDocumentRenderer
             {
                 return new Paragraph(new Run("[csv file not found: " + path + "]"))
                 {
-                    Foreground = System.Windows.Media.Brushes.Red,
+                    Foreground = Brushes.Red,
                 };
             }
 
@@ -1073,7 +1073,7 @@ public sealed class FlowDocumentRenderer
         {
             return new Paragraph(new Run("[csv file is empty: " + path + "]"))
             {
-                Foreground = System.Windows.Media.Brushes.Gray,
+                Foreground = Brushes.Gray,
                 FontStyle = FontStyles.Italic,
             };
         }
@@ -1132,7 +1132,7 @@ public sealed class FlowDocumentRenderer
         {
             return new Paragraph(new Run("[chart: invalid or incomplete specification - requires type/x/y/data]"))
             {
-                Foreground = System.Windows.Media.Brushes.Red,
+                Foreground = Brushes.Red,
             };
         }
 
@@ -1141,7 +1141,7 @@ public sealed class FlowDocumentRenderer
         {
             return new Paragraph(new Run("[chart data file not found: " + spec.DataPath + "]"))
             {
-                Foreground = System.Windows.Media.Brushes.Red,
+                Foreground = Brushes.Red,
             };
         }
 
@@ -1154,7 +1154,7 @@ public sealed class FlowDocumentRenderer
             {
                 return new Paragraph(new Run("[chart data file not found: " + spec.DataPath + "]"))
                 {
-                    Foreground = System.Windows.Media.Brushes.Red,
+                    Foreground = Brushes.Red,
                 };
             }
 
@@ -1166,7 +1166,7 @@ public sealed class FlowDocumentRenderer
             {
                 return new Paragraph(new Run($"[chart: could not plot columns '{spec.XColumn}'/'{string.Join("', '", spec.YColumns)}' from {spec.DataPath}]"))
                 {
-                    Foreground = System.Windows.Media.Brushes.Red,
+                    Foreground = Brushes.Red,
                 };
             }
 
@@ -1182,7 +1182,7 @@ public sealed class FlowDocumentRenderer
         {
             Source = bitmap,
             MaxWidth = ChartBitmapRenderer.ImageWidth,
-            Stretch = System.Windows.Media.Stretch.Uniform,
+            Stretch = Stretch.Uniform,
             HorizontalAlignment = HorizontalAlignment.Center,
         };
 
@@ -1215,7 +1215,7 @@ public sealed class FlowDocumentRenderer
     {
         return new Paragraph(new Run("[unsupported block: " + block.GetType().Name + "]"))
         {
-            Foreground = System.Windows.Media.Brushes.Red,
+            Foreground = Brushes.Red,
         };
     }
 
@@ -1301,8 +1301,8 @@ public sealed class FlowDocumentRenderer
         {
             '=' when emphasis.DelimiterCount == 2 => new Span
             {
-                Background = System.Windows.Media.Brushes.Yellow,
-                Foreground = System.Windows.Media.Brushes.Black,
+                Background = Brushes.Yellow,
+                Foreground = Brushes.Black,
             },
             '~' when emphasis.DelimiterCount == 2 => new Span { TextDecorations = TextDecorations.Strikethrough },
             _ when emphasis.DelimiterCount == 2 => new Bold { Foreground = BrushFromHex(_style.Colors.Accent) },
@@ -1371,7 +1371,7 @@ public sealed class FlowDocumentRenderer
                 _decodedImageCache[cacheKey] = bitmap;
             }
 
-            var presented = new Image { Source = bitmap, Stretch = System.Windows.Media.Stretch.Uniform };
+            var presented = new Image { Source = bitmap, Stretch = Stretch.Uniform };
 
             if (sizedPercent is int percent)
             {
@@ -1445,7 +1445,7 @@ public sealed class FlowDocumentRenderer
         {
             return new Run("[unresolved: " + xref.Label + "]")
             {
-                Foreground = System.Windows.Media.Brushes.Red,
+                Foreground = Brushes.Red,
             };
         }
 
@@ -1460,7 +1460,7 @@ public sealed class FlowDocumentRenderer
             // Failed inline math is shown with its dollar delimiters restored.
             return new Run("$" + math.Content + "$")
             {
-                Foreground = System.Windows.Media.Brushes.Red,
+                Foreground = Brushes.Red,
             };
         }
 
@@ -1491,7 +1491,7 @@ public sealed class FlowDocumentRenderer
             Source = bitmap,
             Width = displayWidth,
             Height = displayHeight,
-            Stretch = System.Windows.Media.Stretch.Uniform,
+            Stretch = Stretch.Uniform,
         };
     }
 
